@@ -1,0 +1,15 @@
+/*
+ * Code-behind that only loads this view's XAML layout; no logic.
+ */
+using System.Windows;
+using System.Windows.Controls;
+
+namespace FengshuiPro.Desktop.Views;
+
+public partial class ReadingTextEditorView : UserControl
+{
+    public ReadingTextEditorView()
+    {
+        InitializeComponent();
+    }
+}
