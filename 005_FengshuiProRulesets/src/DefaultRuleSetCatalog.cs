@@ -32,60 +32,60 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 new CalculationProfile(
                     RuleSetId: "FENGSHUI_STANDARD",
                     DisplayName: "標準（八宅・立春境界）",
-                    YearBoundaryMode: YearBoundaryMode.LichunSolarYear,
+                    YearBoundary: YearBoundaryMode.LichunSolarYear,
                     GenderRule: GenderRule.MaleTenMinusXFemaleFivePlusX,
-                    XuankongPlateMode: XuankongPlateMode.BelowMountainTibetan,
-                    PeriodBoundaryMode: PeriodBoundaryMode.LichunSolarTerm)),
+                    XuankongPlate: XuankongPlateMode.BelowMountainTibetan,
+                    PeriodBoundary: PeriodBoundaryMode.LichunSolarTerm)),
             new(
                 "FENGSHUI_LUNAR", "旧正月境界版", "暦", false,
                 "本命卦の年境界を旧暦正月（春節）に切り替えた版。Lillian Too 系・日本の一部で採用。立春版と1〜2月生まれで本命卦が変わりうるため流派により異なります。",
                 new CalculationProfile(
                     RuleSetId: "FENGSHUI_LUNAR",
                     DisplayName: "旧正月境界版",
-                    YearBoundaryMode: YearBoundaryMode.ChineseNewYear,
+                    YearBoundary: YearBoundaryMode.ChineseNewYear,
                     GenderRule: GenderRule.MaleTenMinusXFemaleFivePlusX,
-                    XuankongPlateMode: XuankongPlateMode.BelowMountainTibetan,
-                    PeriodBoundaryMode: PeriodBoundaryMode.LichunSolarTerm)),
+                    XuankongPlate: XuankongPlateMode.BelowMountainTibetan,
+                    PeriodBoundary: PeriodBoundaryMode.LichunSolarTerm)),
             new(
                 "FENGSHUI_MALE_UNIFIED", "男公式統一（少数派）", "流派", false,
                 "性別で本命卦を分けず、男公式を両性に適用する少数派の流儀。女性の本命卦が標準版と変わる。比較・検証用。",
                 new CalculationProfile(
                     RuleSetId: "FENGSHUI_MALE_UNIFIED",
                     DisplayName: "男公式統一（少数派）",
-                    YearBoundaryMode: YearBoundaryMode.LichunSolarYear,
+                    YearBoundary: YearBoundaryMode.LichunSolarYear,
                     GenderRule: GenderRule.MaleRuleBoth,
-                    XuankongPlateMode: XuankongPlateMode.BelowMountainTibetan,
-                    PeriodBoundaryMode: PeriodBoundaryMode.LichunSolarTerm)),
+                    XuankongPlate: XuankongPlateMode.BelowMountainTibetan,
+                    PeriodBoundary: PeriodBoundaryMode.LichunSolarTerm)),
             new(
                 "FENGSHUI_PERIOD_GREGORIAN", "運境界＝暦年（簡便）", "暦", false,
                 "玄空飛星の三元九運の切替を立春でなく1月1日（暦年）で行う簡便版。本命卦の軸は標準と同じ。運の境界付近（1〜2月入居）で運盤が変わるため流派により異なります。",
                 new CalculationProfile(
                     RuleSetId: "FENGSHUI_PERIOD_GREGORIAN",
                     DisplayName: "運境界＝暦年（簡便）",
-                    YearBoundaryMode: YearBoundaryMode.LichunSolarYear,
+                    YearBoundary: YearBoundaryMode.LichunSolarYear,
                     GenderRule: GenderRule.MaleTenMinusXFemaleFivePlusX,
-                    XuankongPlateMode: XuankongPlateMode.BelowMountainTibetan,
-                    PeriodBoundaryMode: PeriodBoundaryMode.GregorianNewYear)),
+                    XuankongPlate: XuankongPlateMode.BelowMountainTibetan,
+                    PeriodBoundary: PeriodBoundaryMode.GregorianNewYear)),
             new(
                 "FENGSHUI_XUANKONG_TIGUA", "玄空・替卦（兼向）重視", "流派", false,
                 "玄空飛星で兼向（向きが二十四山の境界寄り）のとき替卦を用いる流儀を選ぶ版。本実装は下卦盤で代用し替卦は注記のみ（将来拡張）。本命卦の軸は標準と同じ。",
                 new CalculationProfile(
                     RuleSetId: "FENGSHUI_XUANKONG_TIGUA",
                     DisplayName: "玄空・替卦（兼向）重視",
-                    YearBoundaryMode: YearBoundaryMode.LichunSolarYear,
+                    YearBoundary: YearBoundaryMode.LichunSolarYear,
                     GenderRule: GenderRule.MaleTenMinusXFemaleFivePlusX,
-                    XuankongPlateMode: XuankongPlateMode.BelowMountainTibeStandingMixed,
-                    PeriodBoundaryMode: PeriodBoundaryMode.LichunSolarTerm)),
+                    XuankongPlate: XuankongPlateMode.BelowMountainTibeStandingMixed,
+                    PeriodBoundary: PeriodBoundaryMode.LichunSolarTerm)),
             new(
                 "FENGSHUI_USER_DEFINED", "ユーザー定義", "ユーザー定義", true,
                 "各計算条件（年境界・男女規則・玄空作盤法・運境界）を自分で組み合わせる流派。「流派・マスタ」画面で編集して保存できます。既定は標準と同じ組合せ。",
                 new CalculationProfile(
                     RuleSetId: "FENGSHUI_USER_DEFINED",
                     DisplayName: "ユーザー定義",
-                    YearBoundaryMode: YearBoundaryMode.LichunSolarYear,
+                    YearBoundary: YearBoundaryMode.LichunSolarYear,
                     GenderRule: GenderRule.MaleTenMinusXFemaleFivePlusX,
-                    XuankongPlateMode: XuankongPlateMode.BelowMountainTibetan,
-                    PeriodBoundaryMode: PeriodBoundaryMode.LichunSolarTerm)),
+                    XuankongPlate: XuankongPlateMode.BelowMountainTibetan,
+                    PeriodBoundary: PeriodBoundaryMode.LichunSolarTerm)),
         ];
 
         // Load is called once, here, and nothing reads the store again afterwards.
