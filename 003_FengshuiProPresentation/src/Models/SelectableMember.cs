@@ -3,7 +3,7 @@
  * birth-date and gender label.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
-using FengshuiPro.Application.Features.Customers;
+using FortuneKit.Presentation.Models;
 
 namespace FengshuiPro.Presentation.Models;
 

@@ -32,4 +32,5 @@ public enum AppScreen
     LiveCockpit,
     MailReadingPack,
     PresentationMode,
+    LicenseAcquisition,
 }

@@ -1,0 +1,60 @@
+/*
+ * The main window: the sidebar of the shell's screens and, beside it, the panel or view of the
+ * selected screen; App calls it to open a tab and to render the window into a PNG file.
+ */
+using System.ComponentModel;
+using System.IO;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using FengshuiPro.Presentation.ViewModels;
+
+namespace FengshuiPro.Desktop;
+
+public partial class MainWindow : Window
+{
+    public MainWindow(ShellViewModel shell)
+    {
+        InitializeComponent();
+        DataContext = shell;
+        shell.PropertyChanged += OnShellChanged;
+        ShowScreen(shell);
+    }
+
+    public void RequestChartTab(int index) => ChartTabs.SelectedIndex = Math.Clamp(index, 0, ChartTabs.Items.Count - 1);
+
+    public void RequestPracticeTab(int index) => Practice.SelectTab(index);
+
+    public void RequestCompatibilityTab(int index) => CompatibilityTabs.SelectedIndex = Math.Clamp(index, 0, CompatibilityTabs.Items.Count - 1);
+
+    /// <summary>ウィンドウを画面に出さずに描画し、PNG として保存する。</summary>
+    public void RenderToPng(string path, double height)
+    {
+        var content = (FrameworkElement)Content;
+        content.Measure(new Size(Width, height));
+        content.Arrange(new Rect(0, 0, Width, height));
+        content.UpdateLayout();
+        var bitmap = new RenderTargetBitmap((int)Width, (int)height, 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(content);
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(bitmap));
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        using var stream = File.Create(path);
+        encoder.Save(stream);
+    }
+
+    private void OnShellChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(ShellViewModel.SelectedScreen)) ShowScreen((ShellViewModel)sender!);
+    }
+
+    private void ShowScreen(ShellViewModel shell)
+    {
+        var name = shell.SelectedScreen.ToString();
+        foreach (FrameworkElement child in ScreenHost.Children)
+        {
+            child.Visibility = ((string)child.Tag).Split(' ').Contains(name) ? Visibility.Visible : Visibility.Collapsed;
+        }
+        RuleSetSettings.SelectTabFor(shell.SelectedScreen);
+    }
+}
