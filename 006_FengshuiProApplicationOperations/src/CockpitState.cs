@@ -11,7 +11,8 @@ using FengshuiPro.Core.Services;
 
 namespace FengshuiPro.Application.Operations;
 
-/// <summary>顧客・知識に紐づく鑑定メモ。</summary>
+/// <summary>顧客・知識に紐づく鑑定メモ。顧客ごとのノート（履歴）の保存契約。</summary>
+/// <remarks>Every call takes the customer id, and deletion of a single entry is addressed by entry id.</remarks>
 public interface ICockpitNoteStore
 {
     /// <summary>顧客ごとの鑑定メモを読みます。</summary>
@@ -141,3 +142,6 @@ public sealed class JsonCockpitNoteStore : ICockpitNoteStore
                 System.Text.Encoding.UTF8.GetBytes($"{entry.SavedAt:O}|{entry.Theme}|{entry.ElapsedSeconds}|{entry.Text}")))[..20].ToLowerInvariant() }
             : entry;
 }
+
+/// <summary>鑑定メモ 1 件。EntryId が空の旧形式は読み込み時に決定的な id を付けます。</summary>
+public sealed record CockpitNoteEntry(DateTimeOffset SavedAt, string Theme, int ElapsedSeconds, string Text, string EntryId = "");

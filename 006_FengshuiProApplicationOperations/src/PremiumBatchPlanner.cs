@@ -46,3 +46,6 @@ public static class PremiumBatchPlanner
         IReadOnlyList<PremiumBatchTarget> Targets,
         IReadOnlyList<string> SkippedNames);
 }
+
+/// <summary>一括生成の対象者 1 名。</summary>
+public sealed record PremiumBatchTarget(string Id, string Name, DateOnly BirthDate, TimeOnly? BirthTime, Gender Gender);

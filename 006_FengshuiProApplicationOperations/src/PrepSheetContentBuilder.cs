@@ -110,3 +110,20 @@ public static class PrepSheetContentBuilder
     /// <summary>顧客突合（Prototype 界面が氏名から組む）に渡す最小表現。 Storage 型を Application に持ち込まない。</summary>
     public sealed record CustomerLookup(string CustomerId, string DisplayName, DateOnly BirthDate, TimeOnly? BirthTime, Gender Gender);
 }
+
+/// <summary>準備シート 1 件（予約 1 件）。命盤が引けないときは Chart・Snapshot が null。</summary>
+public sealed record PrepSheetAppointmentInput(
+    string CustomerName,
+    DateTimeOffset ScheduledAt,
+    string Theme,
+    string Status,
+    string Memo,
+    FengshuiChart? Chart,
+    FengshuiCockpitSnapshot? Snapshot,
+    string? LastReadingSummary,
+    string? LastCockpitNoteSummary,
+    IReadOnlyList<PrepSheetChange> RecentChanges,
+    string? UnmatchedReason = null);
+
+/// <summary>前回からの（または直近の）命盤の変化 1 件。</summary>
+public sealed record PrepSheetChange(DateOnly Date, string Kind, string Title, bool IsUpcoming);

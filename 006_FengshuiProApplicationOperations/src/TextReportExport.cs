@@ -6,9 +6,6 @@ using FortuneKit.Application.Operations;
 
 namespace FengshuiPro.Application.Operations;
 
-/// <summary>テキストドラフト帳票の出力先形式。</summary>
-public enum TextReportFormat { Pdf, Excel, Html }
-
 /// <summary>テキストドラフト帳票の出力要求。</summary>
 public sealed record TextReportExportRequest(string CustomerName, string Theme, string RuleSetName, string ReadingText,
     IReadOnlyList<ReadingLineDto> SummaryLines, string OutputDirectory, TextReportFormat Format,
