@@ -8,6 +8,7 @@
  * dropped rather than printed.
  */
 using System.Text;
+using FengshuiPro.Core.Calculation;
 using FengshuiPro.Core.Domain;
 using FengshuiPro.Core.Services;
 using FengshuiPro.Application.Readings;
@@ -167,7 +168,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         // marriage advice.
         if (theme?.Contains("恋愛") == true || theme?.Contains("結婚") == true)
         {
-            sb.AppendLine($"良縁を望むなら、寝室の枕の向きや食卓を延年（{chart.BaZhai.Directions.First(d => d.Star == EightStar.Yannian).Direction.Kanji()}）へ。和合と縁の質が高まります。");
+            sb.AppendLine($"良縁を望むなら、寝室の枕の向きや食卓を延年（{chart.BaZhai.Directions.First(d => d.Star == EightStar.YanNian).Direction.Kanji()}）へ。和合と縁の質が高まります。");
         }
         else if (theme?.Contains("金") == true || theme?.Contains("仕事") == true || theme?.Contains("事業") == true || theme?.Contains("転職") == true)
         {
@@ -206,7 +207,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         AppendDeepSection(sb, "方位別", focusDirections.Select(d => GuaDirectionLibrary.Find(gua, d)));
 
         IReadOnlyList<string> rooms = PremiumReadingKeys.RoomsForDomain(primaryDomain);
-        EightStar[] roomStars = [EightStar.Shengqi, EightStar.JueMing];
+        EightStar[] roomStars = [EightStar.ShengQi, EightStar.JueMing];
         // SelectMany pairs each star with every room, star first. With two rooms this gives four
         // lookups in the order Shengqi-room1, Shengqi-room2, JueMing-room1, JueMing-room2.
         AppendDeepSection(sb, "部屋別", roomStars.SelectMany(star => rooms.Select(room => StarRoomLibrary.Find(star, room))));
@@ -316,7 +317,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
     }
 
     /// <summary>null を除いて章を出す。</summary>
-    private static void AppendDeepSection(StringBuilder sb, string stem, IEnumerable<PremiumReadingEntry?> entries)
+    internal static void AppendDeepSection(StringBuilder sb, string stem, IEnumerable<PremiumReadingEntry?> entries)
     {
         // OfType drops null lookups, so an all-null sequence writes nothing, not even the heading.
         List<PremiumReadingEntry> found = entries.OfType<PremiumReadingEntry>().ToList();
@@ -334,7 +335,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         AppendBlank(sb);
     }
 
-    private static void AppendDisclaimer(StringBuilder sb)
+    internal static void AppendDisclaimer(StringBuilder sb)
     {
         sb.AppendLine("【鑑定にあたって】");
         sb.AppendLine("本鑑定は風水（八宅・玄空飛星）に基づく傾向の整理であり、将来の結果や成果を保証するものではありません。本命卦の年境界（立春／旧正月）や玄空飛星の作盤法には流派差があり、本書は通俗的な代表値で計算しています。最終的な解釈は採用流派の前提を踏まえてお読みください。");

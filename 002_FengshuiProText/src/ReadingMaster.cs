@@ -35,10 +35,10 @@ public static class ReadingMaster
 
     public static string AuspiciousUse(EightStar s) => s switch
     {
-        EightStar.Shengqi => "最良の方位。玄関・リビング・仕事机・ベッドの枕の向きをこの方位へ。活力・出世・財運を強く後押しします",
+        EightStar.ShengQi => "最良の方位。玄関・リビング・仕事机・ベッドの枕の向きをこの方位へ。活力・出世・財運を強く後押しします",
         EightStar.TianYi => "健康と回復の方位。寝室・休む場所に最適。体調が気になる時はこの方位で眠ると養生になります。学業・仕事の集中にも",
-        EightStar.Yannian => "人間関係と縁の方位。寝室やダイニングをここに。恋愛・結婚・和合を望むなら、この方位を整えると縁が深まります",
-        EightStar.Fuwei => "安定の方位。書斎・勉強部屋・落ち着きたい場所に。心を鎮め、現状を守り蓄える働きがあります",
+        EightStar.YanNian => "人間関係と縁の方位。寝室やダイニングをここに。恋愛・結婚・和合を望むなら、この方位を整えると縁が深まります",
+        EightStar.FuWei => "安定の方位。書斎・勉強部屋・落ち着きたい場所に。心を鎮め、現状を守り蓄える働きがあります",
         _ => "吉方位",
     };
 
@@ -58,10 +58,10 @@ public static class ReadingMaster
     /// </summary>
     public static EightStar ThemeStar(string theme) => theme switch
     {
-        var t when t.Contains("恋愛") || t.Contains("結婚") => EightStar.Yannian,
+        var t when t.Contains("恋愛") || t.Contains("結婚") => EightStar.YanNian,
         var t when t.Contains("健康") => EightStar.TianYi,
-        var t when t.Contains("金") || t.Contains("仕事") || t.Contains("転職") || t.Contains("事業") => EightStar.Shengqi,
-        _ => EightStar.Shengqi,
+        var t when t.Contains("金") || t.Contains("仕事") || t.Contains("転職") || t.Contains("事業") => EightStar.ShengQi,
+        _ => EightStar.ShengQi,
     };
 
     /// <summary>

@@ -59,15 +59,15 @@ public static class FengshuiDayMarks
     /// </summary>
     public static EarthBranch DirectionToBranch(Direction8 d) => d switch
     {
-        Direction8.North => EarthBranch.Zi,
-        Direction8.NorthEast => EarthBranch.Chou,
-        Direction8.East => EarthBranch.Mao,
-        Direction8.SouthEast => EarthBranch.Chen,
-        Direction8.South => EarthBranch.Wu,
-        Direction8.SouthWest => EarthBranch.Wei,
-        Direction8.West => EarthBranch.You,
-        Direction8.NorthWest => EarthBranch.Xu,
-        _ => EarthBranch.Zi
+        Direction8.North => EarthBranch.子,
+        Direction8.Northeast => EarthBranch.丑,
+        Direction8.East => EarthBranch.卯,
+        Direction8.Southeast => EarthBranch.辰,
+        Direction8.South => EarthBranch.午,
+        Direction8.Southwest => EarthBranch.未,
+        Direction8.West => EarthBranch.酉,
+        Direction8.Northwest => EarthBranch.戌,
+        _ => EarthBranch.子
     };
 
     /// <summary>

@@ -50,7 +50,7 @@ public static class FengshuiFollowUpDetector
         catch { return list; }
 
         // 流年・元運の切替えは共通の変更検知と同じ基準
-        var diff = FengshuiDiffBuilder.Build(chart, engine, today, to, includeDaily: true);
+        var diff = FengshuiDiffBuilder.Build(chart, engine, today, to, hasPriorReading: true);
         foreach (var e in diff.SinceLast)
         {
             // Each diff entry's Category becomes the event Kind unchanged.

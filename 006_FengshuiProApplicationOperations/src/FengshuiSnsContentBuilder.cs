@@ -77,9 +77,9 @@ public static class FengshuiSnsContentBuilder
         // Row-major 3×3 grid in which null is the center cell, labelled 中宮.
         var order = new Direction8?[]
         {
-            Direction8.NorthWest, Direction8.North, Direction8.NorthEast,
+            Direction8.Northwest, Direction8.North, Direction8.Northeast,
             Direction8.West, null, Direction8.East,
-            Direction8.SouthWest, Direction8.South, Direction8.SouthEast,
+            Direction8.Southwest, Direction8.South, Direction8.Southeast,
         };
         var labels = order
             .Select(p => $"{p?.Kanji() ?? "中宮"}　{month.Board.At(p)}・{NineStarBoards.ShortName(month.Board.At(p))}")

@@ -10,3 +10,14 @@ public enum FengshuiTakujitsuPurpose
     Rearrange = 1,
     ShopOpen = 2,
 }
+
+public static partial class FengshuiTakujitsuPurposes
+{
+    /// <summary>目的ごとに重視する八宅の游星（転居＝四吉方、模様替え＝天医・延年・伏位、開店＝生気・延年）。</summary>
+    public static IReadOnlyList<FengshuiPro.Core.Domain.EightStar> PreferredStars(FengshuiTakujitsuPurpose p) => p switch
+    {
+        FengshuiTakujitsuPurpose.Move => [FengshuiPro.Core.Domain.EightStar.ShengQi, FengshuiPro.Core.Domain.EightStar.TianYi, FengshuiPro.Core.Domain.EightStar.YanNian, FengshuiPro.Core.Domain.EightStar.FuWei],
+        FengshuiTakujitsuPurpose.Rearrange => [FengshuiPro.Core.Domain.EightStar.TianYi, FengshuiPro.Core.Domain.EightStar.YanNian, FengshuiPro.Core.Domain.EightStar.FuWei],
+        _ => [FengshuiPro.Core.Domain.EightStar.ShengQi, FengshuiPro.Core.Domain.EightStar.YanNian]
+    };
+}

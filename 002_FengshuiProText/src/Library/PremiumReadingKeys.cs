@@ -47,14 +47,14 @@ public static class PremiumReadingKeys
     /// <summary>游星をキーへ。八宅の8性質は1:1でライブラリに対応する。</summary>
     public static string Star(EightStar s) => s switch
     {
-        EightStar.Destiny => "shengqi",
-        EightStar.Heavenly => "tianyi",
-        EightStar.Longevity => "yannian",
-        EightStar.Stability => "fuwei",
-        EightStar.Conflagration => "huohai",
-        EightStar.Disaster => "liusha",
-        EightStar.Vexation => "wugui",
-        EightStar.Extinction => "jueming",
+        EightStar.ShengQi => "shengqi",
+        EightStar.TianYi => "tianyi",
+        EightStar.YanNian => "yannian",
+        EightStar.FuWei => "fuwei",
+        EightStar.HuoHai => "huohai",
+        EightStar.LiuSha => "liusha",
+        EightStar.WuGui => "wugui",
+        EightStar.JueMing => "jueming",
         _ => throw new ArgumentOutOfRangeException(nameof(s), s, "未対応の游星です。"),
     };
 
