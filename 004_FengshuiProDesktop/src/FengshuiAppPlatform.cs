@@ -1,9 +1,12 @@
 /*
  * The program's data folder and the files in it. The folder is the user's local application data
- * unless FENGSHUI_PRO_DATA_DIR names another (QA runs use an isolated folder).
+ * unless FENGSHUI_PRO_DATA_DIR names another (QA runs use an isolated folder). The local AI server
+ * is llama-server in its "llama" subfolder unless FENGSHUI_PRO_LLAMA_SERVER names another program
+ * (e.g. the stand-in's llama-server.dll); models (.gguf) go in "models".
  */
 using System.IO;
 using FortuneKit.Data.Sqlite;
+using FortuneKit.LocalAi;
 using FortuneKit.Security;
 
 namespace FengshuiPro.Desktop;
@@ -34,6 +37,12 @@ public static class FengshuiAppPlatform
     public static string PractitionerProfilePath => Path.Combine(DataDirectory, "practitioner-profile.json");
 
     public static string AppStatePath => Path.Combine(DataDirectory, "app-state.json");
+
+    public static LocalAiSettings LocalAi => new(
+        Environment.GetEnvironmentVariable("FENGSHUI_PRO_LLAMA_SERVER") is { Length: > 0 } server
+            ? server
+            : Path.Combine(DataDirectory, "llama", OperatingSystem.IsWindows() ? "llama-server.exe" : "llama-server"),
+        Path.Combine(DataDirectory, "models"));
 
     public static BackupFormat BackupFormat { get; } = new("FSPBAK", "FengshuiPro-Backup-v1");
 
