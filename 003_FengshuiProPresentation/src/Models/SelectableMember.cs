@@ -3,6 +3,7 @@
  * birth-date and gender label.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
+using FortuneKit.Application.Customers;
 using FortuneKit.Presentation.Models;
 
 namespace FengshuiPro.Presentation.Models;

@@ -33,4 +33,7 @@ public enum AppScreen
     MailReadingPack,
     PresentationMode,
     LicenseAcquisition,
+    Diagnostics = FirstRunDiagnostics, License = ManualActivation, Customers = CustomerManagement, CustomerIntake = IntakeExecution,
+    MeibanWorkbench = ChartWorkbench, PalaceDetails = ChartDetails, ReadingEditor = ReadingTextEditor, Pdf = PdfReport,
+    MasterData = MasterDataManagement, ReadingLibrary = LibraryViewer,
 }

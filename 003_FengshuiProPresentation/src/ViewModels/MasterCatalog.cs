@@ -7,7 +7,6 @@
  * consistent by hand.
  */
 using System.Collections.Generic;
-using FengshuiPro.Application.Master;
 using FortuneKit.Presentation;
 using FengshuiPro.Core;
 

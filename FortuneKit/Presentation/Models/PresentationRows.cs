@@ -1,18 +1,5 @@
 namespace FortuneKit.Presentation.Models;
 
-/// <summary>顧客一覧の1行。</summary>
-public sealed record CustomerListItem(
-    string CustomerId,
-    string DisplayName,
-    string Kana,
-    DateOnly BirthDate,
-    TimeOnly? BirthTime,
-    string GenderLabel,
-    string LastTheme);
-
-/// <summary>通知（誕生日など）の1行。</summary>
-public sealed record CustomerAlert(string DisplayName, string When, string Note);
-
 /// <summary>鑑定履歴の1行。</summary>
 public sealed record ReadingHistoryRow(string CreatedAt, string Theme, string RuleSet);
 
