@@ -1,5 +1,6 @@
 using FengshuiPro.Application.Operations;
 using FengshuiPro.Application.Readings;
+using FengshuiPro.Core.Domain;
 using FengshuiPro.Core.Calculation;
 using FengshuiPro.Rulesets;
 using FengshuiPro.Text;
@@ -46,5 +47,66 @@ public class OperationsTests
         Assert.Equal(MailTemplateSet.Default, store.Load());
         store.Save(new MailTemplateSet("挨拶", "結び", "注意"));
         Assert.Equal(new MailTemplateSet("挨拶", "結び", "注意"), store.Load());
+    }
+
+    private static readonly FengshuiCalculationEngine Engine = new();
+
+    [Fact]
+    public void CalendarYearHasTwelveSetsuMonthsAndAnnualBoard()
+    {
+        var year = FengshuiCalendarBuilder.BuildYear(Reading.ComputeChart(Request()), Engine, 2026);
+        Assert.Equal((2026, 12, 1, 12), (year.Annual.Year, year.Months.Count, year.Months[0].MonthIndex, year.Months[11].MonthIndex));
+        Assert.True(year.Months[0].Start < year.Months[1].Start);
+    }
+
+    [Fact]
+    public void TakujitsuClampsDaysAndKeepsOnlyGoodDaysAwayFromBadDirections()
+    {
+        var result = FengshuiTakujitsuBuilder.Build(Reading.ComputeChart(Request()), Engine, FengshuiTakujitsuPurpose.Move, new DateOnly(2026, 3, 1), 400);
+        Assert.All(result.Candidates, d => Assert.Contains(d.Mark, new[] { "◎", "○" }));
+        Assert.InRange(result.Candidates.Count + result.AvoidDayCount, 1, FengshuiTakujitsuBuilder.MaxDays);
+        Assert.Equal(7, FengshuiTakujitsuBuilder.ClampDays(3));
+    }
+
+    [Fact]
+    public void DiffAndFollowUpFindTheLichunYearChangeAndBirthday()
+    {
+        var chart = Reading.ComputeChart(Request());
+        var diff = FengshuiDiffBuilder.Build(chart, Engine, new DateOnly(2026, 1, 1), new DateOnly(2026, 3, 1), true);
+        Assert.Contains(diff.SinceLast, e => e.Category == FengshuiDiffBuilder.CategoryYear && e.Date.Month == 2);
+        var events = FengshuiFollowUpDetector.Detect(Engine, "c1", "山田", new DateOnly(1985, 3, 10), null, Gender.Male, new DateOnly(2026, 1, 20), 2);
+        Assert.Equal([FollowUpKinds.Year, FollowUpKinds.Birthday], events.Select(e => e.Kind));
+        Assert.Equal(new DateOnly(2027, 2, 28), FengshuiFollowUpDetector.NextBirthday(new DateOnly(2000, 2, 29), new DateOnly(2026, 3, 1)));
+    }
+
+    [Fact]
+    public void RuleSetComparisonListsEveryRuleSetThatCharts()
+    {
+        var catalog = new DefaultRuleSetCatalog();
+        var rows = RuleSetComparisonBuilder.Build(catalog, id => Reading.ComputeChart(Request(id)));
+        Assert.Equal(catalog.GetAll().Select(d => d.RuleSetId), rows.Select(r => r.RuleSetId));
+        Assert.Empty(RuleSetComparisonBuilder.Build(catalog, _ => throw new ArgumentException()));
+    }
+
+    [Fact]
+    public void BatchPlannerSkipsMissingBirthDatesAndFiltersIds()
+    {
+        var result = PremiumBatchPlanner.SelectTargets(
+            [("1", "甲", new DateOnly(1980, 1, 1), null, Gender.Male), ("2", "", default, null, Gender.Female), ("3", "丙", new DateOnly(1990, 1, 1), null, Gender.Female)],
+            ["1", "2"]);
+        Assert.Equal(("1", "2"), (result.Targets.Single().Id, result.SkippedNames.Single()));
+    }
+
+    [Fact]
+    public void CockpitNotesAppendUpdateDelete()
+    {
+        var store = new JsonCockpitNoteStore(TempFile());
+        store.Append("c1", new CockpitNoteEntry(DateTimeOffset.Now, "総合", 5, "メモ"));
+        var saved = store.Load("c1").Single();
+        store.Update("c1", saved with { Text = "改" });
+        Assert.Equal("改", store.Load("c1").Single().Text);
+        Assert.Throws<InvalidOperationException>(() => store.Update("c2", saved));
+        store.Delete("c1", saved.EntryId);
+        Assert.Empty(store.Load("c1"));
     }
 }
