@@ -16,6 +16,7 @@ using FortuneKit.Wpf;
 using FortuneKit.Wpf.Services;
 using FengshuiPro.Application.Operations;
 using FengshuiPro.Application.RuleSets;
+using FengshuiPro.Core.Calculation;
 using FengshuiPro.Core.Domain;
 using FengshuiPro.Core.Services;
 using FengshuiPro.Pdf;
@@ -1241,9 +1242,9 @@ public partial class App : System.Windows.Application
             {
                 templateArg switch
                 {
-                    "2" or "gua" => FengshuiPro.Application.Operations.SnsCardTemplateKind.GuaHonmei,
-                    "3" or "monthly" => FengshuiPro.Application.Operations.SnsCardTemplateKind.MonthlyFortune,
-                    _ => FengshuiPro.Application.Operations.SnsCardTemplateKind.TodayFortune,
+                    "2" or "gua" => FengshuiPro.Application.Operations.SnsCardTemplateKind.GuaGuide,
+                    "3" or "monthly" => FengshuiPro.Application.Operations.SnsCardTemplateKind.MonthlyFlow,
+                    _ => FengshuiPro.Application.Operations.SnsCardTemplateKind.TodayDirections,
                 }
             };
 
@@ -1321,7 +1322,7 @@ public partial class App : System.Windows.Application
         var format = (TryGetArgValue(args, "--format") ?? "").Trim().ToLowerInvariant() switch
         {
             "rtf" or "word" => FengshuiPro.Application.Operations.TextReportFormat.Rtf,
-            _ => FengshuiPro.Application.Operations.TextReportFormat.PlainText,   // text／未指定
+            _ => FengshuiPro.Application.Operations.TextReportFormat.Txt,   // text／未指定
         };
         var request = ReadToolRequest(provider.GetRequiredService<ShellViewModel>(), args);
         var readingUseCase = provider.GetRequiredService<FengshuiPro.Application.Readings.ExecuteReadingUseCase>();
@@ -1449,7 +1450,7 @@ public partial class App : System.Windows.Application
                                 fengshuiBatchSucceeded.Add(new { target.CustomerId, target.DisplayName, Kind = "diff", rDiff.OutputPath, rDiff.PageCount });
                                 break;
                             }
-                        case FengshuiPro.Application.Operations.PremiumBatchKind.MonthlyDeep:
+                        case FengshuiPro.Application.Operations.PremiumBatchKind.Monthly:
                             {
                                 var cDeep = FengshuiPro.Text.MonthlyDeepReportContentBuilder.Build(chartBatch, engine, year);
                                 var rDeep = monthlyExporter.Export(new FengshuiPro.Application.Operations.MonthlyDeepReportPdfRequest(

@@ -7,6 +7,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using FengshuiPro.Presentation.Navigation;
 using FengshuiPro.Presentation.ViewModels;
 
 namespace FengshuiPro.Desktop;
@@ -46,15 +47,34 @@ public partial class MainWindow : Window
     private void OnShellChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(ShellViewModel.SelectedScreen)) ShowScreen((ShellViewModel)sender!);
+        if (e.PropertyName == nameof(ShellViewModel.Presenter))
+        {
+            // The board and the curve redraw only on a DataContext change, so a new chart re-sets it.
+            foreach (var chart in new FrameworkElement[] { Board, Curve })
+            {
+                chart.DataContext = null;
+                chart.DataContext = sender;
+            }
+        }
     }
 
+    /// <summary>
+    /// Shows the child whose Tag names the selected screen. Tags are compared as enum values, since
+    /// AppScreen has aliases (Diagnostics = FirstRunDiagnostics, …) and ToString may give either.
+    /// </summary>
     private void ShowScreen(ShellViewModel shell)
     {
-        var name = shell.SelectedScreen.ToString();
+        var screen = shell.SelectedScreen;
         foreach (FrameworkElement child in ScreenHost.Children)
         {
-            child.Visibility = ((string)child.Tag).Split(' ').Contains(name) ? Visibility.Visible : Visibility.Collapsed;
+            var shown = ((string)child.Tag).Split(' ').Any(tag => Enum.TryParse<AppScreen>(tag, out var s) && s == screen);
+            child.Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
         }
-        RuleSetSettings.SelectTabFor(shell.SelectedScreen);
+        if (screen is AppScreen.ChartWorkbench or AppScreen.ChartDetails or AppScreen.FortuneCycles)
+        {
+            RequestChartTab(screen == AppScreen.ChartWorkbench ? 0 : 1);
+        }
+        RuleSetSettings.SelectTabFor(screen);
+        if (screen == AppScreen.MasterDataManagement) RuleSetSettings.RuleSetTabs.SelectedIndex = 1;
     }
 }

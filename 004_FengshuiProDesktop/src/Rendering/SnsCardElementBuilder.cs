@@ -72,8 +72,8 @@ public static class SnsCardElementBuilder
     /// </summary>
     private static (Brush Bg, Brush Fg, Brush Muted) ThemeColors(SnsCardColorThemeKind theme) => theme switch
     {
-        SnsCardColorThemeKind.DarkGreen => (Brush(31,58,51), Brushes.White, Brush(184,207,200)),
-        SnsCardColorThemeKind.Cream => (Brush(243,235,221), Brush(31,36,48), Brush(124,115,99)),
+        SnsCardColorThemeKind.Forest => (Brush(31,58,51), Brushes.White, Brush(184,207,200)),
+        SnsCardColorThemeKind.Kinari => (Brush(243,235,221), Brush(31,36,48), Brush(124,115,99)),
         _ => (Brushes.White, Brush(31,36,48), Brush(107,114,128))
     };
 

@@ -37,7 +37,7 @@ public sealed class SnsCardImageExporter : ISnsCardImageExporter
 
     public IReadOnlyList<SnsCardExportResult> ExportWeek(SnsCardExportRequest request) => new[] { Export(request) };
 
-    private static (int Width, int Height) SizeOf(SnsCardSizeKind size) => size == SnsCardSizeKind.Square1080 ? (1080, 1080) : (1080, 1920);
+    private static (int Width, int Height) SizeOf(SnsCardSizeKind size) => size == SnsCardSizeKind.Square ? (1080, 1080) : (1080, 1920);
 
     private static void RenderElementToPng(FrameworkElement element, string outputPath, int width, int height)
     {
