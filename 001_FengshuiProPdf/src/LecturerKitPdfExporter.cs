@@ -34,9 +34,9 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
         }
 
         var ctx = ToolsPdfCommon.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
-        // Only Advanced maps to the intermediate label, so Beginner and any other value both get
+        // Only Intermediate maps to the intermediate label, so Beginner and any other value both get
         // the beginner label.
-        var levelLabel = request.Level == LecturerKitLevel.Advanced ? "中級" : "初級";
+        var levelLabel = request.Level == LecturerKitLevel.Intermediate ? "中級" : "初級";
         // Counts the blanks once. For example, 3 masked fields out of 10 gives 3, which appears on
         // both covers and in the result.
         var maskedCount = request.Fields.Count(f => f.IsMasked);
@@ -82,7 +82,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
         container.Page(page =>
         {
             page.ConfigurePage(ctx);
-            page.Column(column =>
+            page.Content().Column(column =>
             {
                 column.AddHeading(ctx, "風水（八宅）　講師キット",
                     isAnswerHalf ? "解答編（講師用）" : "ワークシート（受講生用）");
@@ -127,7 +127,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
         container.Page(page =>
         {
             page.ConfigurePage(ctx);
-            page.Column(column =>
+            page.Content().Column(column =>
             {
                 column.AddHeading(ctx, "命盤　穴埋めシート",
                     $"生年月日 {request.Birth:yyyy年M月d日}　性別 {GenderLabel(request.Gender)}{(reveal ? "（解答）" : "")}");
@@ -181,7 +181,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
         container.Page(page =>
         {
             page.ConfigurePage(ctx);
-            page.Column(column =>
+            page.Content().Column(column =>
             {
                 column.AddHeading(ctx, reveal ? "計算のなぜ　解説" : "計算のなぜ　ヒント",
                     reveal ? "各ステップの式・値と、やさしい解説" : "式や値はワークシート側では伏せています。まず自分で導いてみましょう");
@@ -221,7 +221,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
         container.Page(page =>
         {
             page.ConfigurePage(ctx);
-            page.Column(column =>
+            page.Content().Column(column =>
             {
                 column.AddHeading(ctx, reveal ? "練習問題　解答" : "練習問題", $"{request.Quiz.Count}問　選択式");
                 foreach (var q in request.Quiz)

@@ -45,8 +45,8 @@ internal static class ToolsPdfCommon
             isTrial,
             FontName,
             FengshuiPremiumDesignThemes.Resolve(designThemeId),
-            TrialLabel: "体験版　SAMPLE",
-            TrialWatermark: "【体験版・SAMPLE】 ");
+            TrialCornerLabel: "体験版　SAMPLE",
+            TrialBannerTag: "【体験版・SAMPLE】 ");
     }
 
     /// <summary>顧客名と出力先を検証し、出力先フォルダを作成する。</summary>
@@ -85,9 +85,9 @@ internal static class ToolsPdfCommon
         // 南を上に固定する: 上段 南西・南・南東、中段 西・中宮・東、下段 北西・北・北東。
         var order = new Direction8?[][]
         {
-            [Direction8.SouthWest, Direction8.South, Direction8.SouthEast],
+            [Direction8.Southwest, Direction8.South, Direction8.Southeast],
             [Direction8.West, null, Direction8.East],
-            [Direction8.NorthWest, Direction8.North, Direction8.NorthEast]
+            [Direction8.Northwest, Direction8.North, Direction8.Northeast]
         };
 
         // 大きな盤では大きめの文字、小さな盤では縮めた文字にする。

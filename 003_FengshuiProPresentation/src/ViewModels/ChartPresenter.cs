@@ -151,9 +151,9 @@ public sealed class ChartPresenter
     // 3×3 の八宅盤グリッド位置（中宮は描画しない）。
     private static readonly Dictionary<Direction8, (int Row, int Col)> DirectionGrid = new()
     {
-        [Direction8.NorthWest] = (0, 0), [Direction8.North] = (0, 1), [Direction8.NorthEast] = (0, 2),
+        [Direction8.Northwest] = (0, 0), [Direction8.North] = (0, 1), [Direction8.Northeast] = (0, 2),
         [Direction8.West] = (1, 0), [Direction8.East] = (1, 2),
-        [Direction8.SouthWest] = (2, 0), [Direction8.South] = (2, 1), [Direction8.SouthEast] = (2, 2),
+        [Direction8.Southwest] = (2, 0), [Direction8.South] = (2, 1), [Direction8.Southeast] = (2, 2),
     };
 
     // 玄空飛星盤も同じ3×3盤の配置を使う。
