@@ -20,9 +20,6 @@ public sealed record PdfPalette(string Navy, string Gold, string Enji, string Li
 public sealed record ReportDesignTheme(
     string Id, string DisplayName, PdfPalette Palette, string CoverBackground, string PageBackground, bool PremiumInnerPages);
 
-/// <summary>意匠の選択肢（ID と表示名）。</summary>
-public sealed record ReportDesignThemeInfo(string Id, string DisplayName);
-
 /// <summary>共通の意匠。未知の ID は先頭（紺金）になる。</summary>
 public static class ReportDesignThemes
 {
@@ -33,8 +30,6 @@ public static class ReportDesignThemes
         new("sumi", "墨と朱",
             new PdfPalette("#2B2B2B", "#A08C5B", "#B33A2E", "#D9D6D0", "#F4F2EE", "#111111", "#555555"), "#2B2B2B", "#FFFFFF", false),
     ];
-
-    public static IReadOnlyList<ReportDesignThemeInfo> Infos { get; } = All.Select(t => new ReportDesignThemeInfo(t.Id, t.DisplayName)).ToList();
 
     public static ReportDesignTheme Resolve(string? id) =>
         All.FirstOrDefault(t => string.Equals(t.Id, id, StringComparison.OrdinalIgnoreCase)) ?? All[0];

@@ -36,10 +36,10 @@ public static class FengshuiPremiumChapterLines
     };
 
     /// <summary>
-    /// Display order for the eight directional stars; Five has no entry, so each loop over
-    /// StarOrder yields exactly eight stars.
+    /// Display order for the eight directional stars (four auspicious, then four inauspicious), so
+    /// each loop over StarOrder yields exactly eight stars.
     /// </summary>
-    private static readonly EightStar[] StarOrder = { EightStar.One, EightStar.Two, EightStar.Three, EightStar.Four, EightStar.Six, EightStar.Seven, EightStar.Eight, EightStar.Nine };
+    private static readonly EightStar[] StarOrder = { EightStar.ShengQi, EightStar.TianYi, EightStar.YanNian, EightStar.FuWei, EightStar.HuoHai, EightStar.LiuSha, EightStar.WuGui, EightStar.JueMing };
 
     /// <summary>
     /// The order of these calls is the chapter order in the report, because every section appends

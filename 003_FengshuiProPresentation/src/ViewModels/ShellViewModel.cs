@@ -1999,7 +1999,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // case-sensitive matching. It keeps positive scores and takes the top two, so an entry
         // with two matching keys ranks above an entry with one.
         var scored = MasterCatalog.Faq
-            .Select(e => (Answer: e.Answer, Score: e.Keys.Count(k => question.Contains(k, StringComparison.Ordinal))))
+            .Select(e => (Answer: e.Answer, Score: e.Keywords.Count(k => question.Contains(k, StringComparison.Ordinal))))
             .Where(x => x.Score > 0)
             .OrderByDescending(x => x.Score)
             .Take(2)

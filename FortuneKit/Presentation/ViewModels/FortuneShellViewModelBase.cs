@@ -6,6 +6,7 @@ using FortuneKit.Application.Startup;
 using FortuneKit.Diagnostics;
 using FortuneKit.Licensing;
 using FortuneKit.LocalAi;
+using FortuneKit.Pdf;
 using FortuneKit.Presentation.Models;
 using FortuneKit.Presentation.Services;
 
@@ -76,7 +77,15 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsActivated), nameof(IsTrial), nameof(IsLocked), nameof(IsNavigationEnabled))]
     private LicenseStatus _licenseState = new(FortuneKit.Licensing.LicenseState.Trial, "");
 
-    public bool IsActivated => LicenseState.IsActivated;
+    /// <summary>
+    /// Setting it never grants activation: any assignment asks the licence service again, so the
+    /// value always follows the verified licence.
+    /// </summary>
+    public bool IsActivated
+    {
+        get => LicenseState.IsActivated;
+        set => RefreshLicense();
+    }
 
     public bool IsTrial => LicenseState.IsTrial;
 
@@ -151,5 +160,106 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
         var result = await _generateSocialPost.ExecuteAsync(BuildSocialPostTopicSummary(), SocialPostHashtagSeeds, SocialPostForbiddenTerms);
         SocialPostDraftText = result.Text;
         SocialPostStatus = result.UsedLocalModel ? "ローカルAIで作成しました。" : "オフライン文面で作成しました。";
+    }
+
+    // ---- status ----
+    [ObservableProperty]
+    private string _statusMessage = "";
+
+    [ObservableProperty]
+    private string _pdfStatusMessage = "";
+
+    // ---- manual activation ----
+    [ObservableProperty]
+    private string _activationCodeInput = "";
+
+    /// <summary>この端末の申請コード（製品名と端末名から作る）。</summary>
+    public string ActivationRequestCode =>
+        _activationRequestCode ??= _createManualActivation.Execute(ProductName, Environment.MachineName).RequestCode;
+    private string? _activationRequestCode;
+
+    [RelayCommand]
+    private void Activate()
+    {
+        LicenseState = _activateLicense.Execute(ActivationCodeInput?.Trim() ?? "");
+        StatusMessage = LicenseState.Detail;
+        if (IsActivated) NavigateToDashboard();
+    }
+
+    // ---- practitioner profile ----
+    [ObservableProperty]
+    private string _brandName = "";
+
+    [ObservableProperty]
+    private string _practitionerName = "";
+
+    [ObservableProperty]
+    private string _practitionerContact = "";
+
+    /// <summary>保存済みのプロフィールを入力欄へ読み込む。</summary>
+    protected void LoadBranding()
+    {
+        var profile = ProfileStore.Load();
+        BrandName = profile.Brand;
+        PractitionerName = profile.PractitionerName;
+        PractitionerContact = profile.Contact;
+    }
+
+    /// <summary>入力欄の屋号・氏名・連絡先を既定プロフィールに重ねたもの（屋号が空なら既定の屋号）。</summary>
+    protected PractitionerProfile CurrentProfile() => DefaultProfile with
+    {
+        Brand = string.IsNullOrWhiteSpace(BrandName) ? DefaultProfile.Brand : BrandName.Trim(),
+        PractitionerName = PractitionerName?.Trim() ?? "",
+        Contact = PractitionerContact?.Trim() ?? "",
+    };
+
+    [RelayCommand]
+    private void SaveProfile()
+    {
+        ProfileStore.Save(CurrentProfile());
+        StatusMessage = "鑑定士プロフィールを保存しました。";
+    }
+
+    // ---- PDF settings and design theme ----
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(PdfSaveFolderDisplay))]
+    private string? _pdfSaveFolder;
+
+    [ObservableProperty]
+    private bool _askPdfLocationEachTime;
+
+    /// <summary>保存先（未設定ならドキュメント配下の製品フォルダ）。</summary>
+    public string PdfSaveFolderDisplay => string.IsNullOrWhiteSpace(PdfSaveFolder)
+        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), DocumentsFolderName)
+        : PdfSaveFolder;
+
+    protected void LoadPdfSettings() => PdfSaveFolder = AppState.LastPdfFolder;
+
+    public IReadOnlyList<ReportDesignThemeInfo> DesignThemeOptions { get; } =
+        ReportDesignThemes.All.Select(t => new ReportDesignThemeInfo(t.Id, t.DisplayName)).ToList();
+
+    [ObservableProperty]
+    private string _selectedDesignThemeId = ReportDesignThemes.All[0].Id;
+
+    partial void OnSelectedDesignThemeIdChanged(string value) => OnDesignThemeChanged();
+
+    // ---- backup ----
+    [ObservableProperty]
+    private string _backupStatus = "";
+
+    [RelayCommand]
+    private async Task CreateBackupAsync()
+    {
+        var folder = SaveLocationPicker.PickFolder("バックアップの保存先を選択", PdfSaveFolderDisplay);
+        if (folder is null) return;
+        try
+        {
+            var result = await _createBackup.ExecuteAsync(Path.Combine(folder, $"{DocumentsFolderName}_{DateTime.Now:yyyyMMdd_HHmmss}.backup"));
+            BackupStatus = $"バックアップを作成しました：{result.OutputPath}";
+        }
+        catch (Exception ex)
+        {
+            BackupStatus = "バックアップに失敗しました：" + ex.Message;
+        }
     }
 }
