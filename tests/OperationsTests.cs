@@ -94,7 +94,7 @@ public class OperationsTests
         var result = PremiumBatchPlanner.SelectTargets(
             [("1", "甲", new DateOnly(1980, 1, 1), null, Gender.Male), ("2", "", default, null, Gender.Female), ("3", "丙", new DateOnly(1990, 1, 1), null, Gender.Female)],
             ["1", "2"]);
-        Assert.Equal(("1", "2"), (result.Targets.Single().Id, result.SkippedNames.Single()));
+        Assert.Equal(("1", "2"), (result.Targets.Single().CustomerId, result.SkippedNames.Single()));
     }
 
     [Fact]

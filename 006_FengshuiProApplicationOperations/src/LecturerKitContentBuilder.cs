@@ -53,6 +53,49 @@ public static class LecturerKitContentBuilder
 {
     private static readonly int[] KuaNumbers = { 1, 2, 3, 4, 6, 7, 8, 9 };
 
+    /// <summary>
+    /// 命盤から穴埋めワークシートを作る。初級は本命卦だけ、中級は本命卦・東西四命・五行・生気と絶命の方位・
+    /// 流年中宮の九星を伏せる（表紙の説明と同じ）。性別と計算に使う年は手がかりとして常に見せる。
+    /// </summary>
+    public static LecturerKitWorksheet Build(FengshuiChart chart, IFengshuiCalculationEngine engine, LecturerKitLevel level, int year)
+    {
+        var g = chart.Gua;
+        bool mid = level == LecturerKitLevel.Intermediate;
+        bool male = g.Gender != Gender.Female || chart.Profile.GenderRule != GenderRule.ByGender;
+        int yy = g.EffectiveYear % 100, last = DigitReduce(yy / 10 + yy % 10), raw = RawKua(g.EffectiveYear, male);
+        int center = engine.BuildAnnualRange(chart, year, 1)[0].CenterStar;
+        string best = chart.BaZhai.Best.Direction.Kanji(), centerLabel = $"{center}・{NineStarBoards.ShortName(center)}";
+        var fields = new List<LecturerKitFieldDto>
+        {
+            new("性別", GenderLabel(g.Gender), false),
+            new("計算に使う年", $"{g.EffectiveYear}年", false),
+            new("本命卦", $"{g.KuaNumber}・{g.Trigram.Kanji()}", true),
+            new("東西四命", g.Group.Label(), mid),
+            new("五行", g.Element.Kanji(), mid),
+            new("生気の方位", best, mid),
+            new("絶命の方位", chart.BaZhai.Worst.Direction.Kanji(), mid),
+            new($"{year}年の流年中宮", centerLabel, mid),
+        };
+        string formula = g.EffectiveYear < 2000 ? (male ? "10－X" : "5＋X") : (male ? "9－X" : "6＋X");
+        var hints = new List<LecturerKitHintDto>
+        {
+            new("1", "年の境目を確かめる", $"{chart.Input.BirthDate:yyyy/M/d}生まれ → {g.EffectiveYear}年として数える", g.BoundaryNote),
+            new("2", "西暦下2桁の桁和", $"{yy / 10}＋{yy % 10} → X＝{last}", "和が2桁になったら、1桁になるまで桁を足し直します。"),
+            new("3", "男女別の式", $"{formula}＝{raw}", $"1999年までと2000年からで式が変わります。ここでは{GenderLabel(male ? Gender.Male : Gender.Female)}の式を使い、9を超えたら9を引きます。"),
+            new("4", "5の扱い", raw == 5 ? $"5 → {g.KuaNumber}" : $"{raw}（5ではないのでそのまま）", "卦数5には卦が無いため、男性は2（坤）、女性は8（艮）に置き換えます。"),
+        };
+        var quiz = new List<LecturerKitQuizDto>
+        {
+            MakeQuiz("1", "本命卦の卦数はどれでしょう。", KuaNumbers.Select(n => n.ToString()).ToList(), g.KuaNumber.ToString(), g.EffectiveYear,
+                $"{g.EffectiveYear}年・{GenderLabel(g.Gender)}の式で{g.KuaNumber}（{g.Trigram.Kanji()}）になります。"),
+            MakeQuiz("2", "生気（最良）の方位はどれでしょう。", Enum.GetValues<Direction8>().Select(d => d.Kanji()).ToList(), best, g.EffectiveYear + 1,
+                $"{g.Trigram.Kanji()}の八宅盤では、生気は{best}に巡ります。"),
+            MakeQuiz("3", $"{year}年の流年中宮の九星はどれでしょう。", Enumerable.Range(1, 9).Select(n => $"{n}・{NineStarBoards.ShortName(n)}").ToList(), centerLabel, year,
+                "流年の中宮星は毎年ひとつずつ戻ります（9→8→…→1→9）。"),
+        };
+        return new LecturerKitWorksheet(fields, hints, quiz);
+    }
+
     /// <summary>桁還元（桁和を1桁になるまで繰り返す）。</summary>
     public static int DigitReduce(int n)
     {

@@ -48,4 +48,4 @@ public static class PremiumBatchPlanner
 }
 
 /// <summary>一括生成の対象者 1 名。</summary>
-public sealed record PremiumBatchTarget(string Id, string Name, DateOnly BirthDate, TimeOnly? BirthTime, Gender Gender);
+public sealed record PremiumBatchTarget(string CustomerId, string DisplayName, DateOnly BirthDate, TimeOnly? BirthTime, Gender Gender);
