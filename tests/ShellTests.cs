@@ -1,0 +1,213 @@
+using System.Diagnostics;
+using FengshuiPro.Application.Operations;
+using FengshuiPro.Application.Readings;
+using FengshuiPro.Application.RuleSets;
+using FengshuiPro.Core.Calculation;
+using FengshuiPro.Core.Domain;
+using FengshuiPro.Pdf;
+using FengshuiPro.Presentation.Navigation;
+using FengshuiPro.Presentation.ViewModels;
+using FengshuiPro.Rulesets;
+using FengshuiPro.Text;
+using FortuneKit.Application.Customers;
+using FortuneKit.Application.Operations;
+using FortuneKit.Application.Practice;
+using FortuneKit.Application.Startup;
+using FortuneKit.Data.Customers;
+using FortuneKit.Data.Practice;
+using FortuneKit.Data.Sqlite;
+using FortuneKit.Diagnostics;
+using FortuneKit.Domain;
+using FortuneKit.Licensing;
+using FortuneKit.LocalAi;
+using FortuneKit.Presentation.Services;
+using FortuneKit.Security;
+
+namespace FengshuiPro.Tests;
+
+// Wired as App.ConfigureServices does: the program's key (never activated), temp paths, no AI server.
+public sealed class ShellTests : IDisposable
+{
+    private const string Pem = "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEcKP9x0JQ389Uz+1noi2RJyPA1P30\nD/s/ejWxCM4LWuy/1WL4saQGZToDg5GX0nLam/q55HouHac/zdTAjPlvIQ==\n-----END PUBLIC KEY-----\n";
+    private const string Unavailable = "AIは使えません。";
+    private readonly string _dir = Directory.CreateTempSubdirectory("fsp-shell-").FullName;
+    private readonly SqliteCustomerRepository _db;
+    private readonly SqlitePracticeRepository _pr;
+    private readonly LlamaServerHost _host;
+    private readonly Dialogs _dialogs = new();
+
+    public ShellTests()
+    {
+        var cf = new SqliteConnectionFactory(new SqliteDataOptions(P("fs.db")));
+        (_db, _pr) = (new(cf), new(cf));
+        _host = new LlamaServerHost(new LocalAiSettings(P("none"), P("models")));
+    }
+
+    public void Dispose() { _host.Dispose(); Directory.Delete(_dir, true); }
+
+    private string P(string name) => Path.Combine(_dir, name);
+
+    private void Seed(int n)
+    {
+        new InitializeCustomerStoreUseCase(_db).ExecuteAsync().Wait();
+        for (var i = 1; i <= n; i++)
+            new CreateCustomerUseCase(_db).ExecuteAsync(new CreateCustomerRequest($"顧客 {i}", "", new DateOnly(1970 + i, 3, 12), null, Gender.Male, "", "")).Wait();
+    }
+
+    private int InDb() => new SearchCustomersUseCase(_db).ExecuteAsync(new CustomerSearchQuery("", 100, 0)).Result.Count;
+
+    private ShellViewModel Shell()
+    {
+        var lic = new LicenseManager(new LicenseService(), Pem, P("license.token"));
+        var state = new JsonAppStateStore(P("state.json"));
+        var users = new JsonUserRuleSetStore(P("rules.json"));
+        var rules = new DefaultRuleSetCatalog(users);
+        var engine = new FengshuiCalculationEngine();
+        var layouts = new JsonReportLayoutStore(P("layout.json"));
+        var pdf = new FengshuiPdfReportExporter(layouts);
+        return new ShellViewModel(
+            new RunFirstDiagnosticsUseCase(new DiagnosticsService(new SystemEnvironmentProbe("FengshuiPro", P("data")))),
+            new GetStartupRouteUseCase(state, lic), state,
+            new CreateManualActivationRequestUseCase(lic), new GetLicenseStatusUseCase(lic), new ActivateLicenseUseCase(lic),
+            _dialogs, new AskAiAssistantUseCase(new LocalAiChatService(_host, Unavailable)),
+            new CreateBackupUseCase(new EncryptedBackupService(P("fs.db"), new BackupFormat("FSPROBK1", "test"))),
+            new JsonPractitionerProfileStore(P("profile.json"), FengshuiBranding.DefaultProfile),
+            new ExecuteReadingUseCase(engine, rules, new ProfessionalReadingTextGenerator()),
+            new GetRuleSetsUseCase(rules), engine, rules, users,
+            new ExportPdfReportUseCase(pdf), pdf, new CompatibilityReadingTextGenerator(),
+            new DeleteCustomerUseCase(_db), _dialogs,
+            new PolishReadingTextUseCase(new LlamaServerTextPolisher(_host, "整える", new OfflineTextPolisher("注"))),
+            new InitializeCustomerStoreUseCase(_db), new SearchCustomersUseCase(_db), new CreateCustomerUseCase(_db),
+            new CreateReadingSessionUseCase(_db), new ListReadingSessionsUseCase(_db),
+            new InitializePracticeStoreUseCase(_pr), new CreateAppointmentUseCase(_pr), new ListAppointmentsUseCase(_pr),
+            new GetRevenueSummaryUseCase(_pr), new GetMonthlyRevenueUseCase(_pr),
+            new GenerateSocialPostUseCase(new LlamaServerSocialPostGenerator(_host, new OfflineSocialPostComposer())),
+            layouts, new JsonCockpitNoteStore(P("cockpit.json")), new JsonMailTemplateStore(P("mail.json")), new MailReadingPdfExporter());
+    }
+
+    [Fact]
+    public void Startup_LoadsStateThenFirstRunThenActivation()
+    {
+        Seed(2);
+        var vm = Shell();
+        Assert.Equal(vm.RuleSets[0].RuleSetId, vm.SelectedRuleSetId);
+        Assert.Equal((2, vm.SelectedCustomer!.DisplayName), (vm.Customers.Count, vm.LastChart!.Input.DisplayName));
+        Assert.NotEmpty(vm.DiagnosticsLines);
+        Assert.Equal((true, AppScreen.FirstRunDiagnostics), (vm.IsTrial, vm.SelectedScreen));
+        Assert.Equal(AppScreen.ManualActivation, Shell().SelectedScreen);
+    }
+
+    [Fact]
+    public async Task Intake_RecomputesChart_BadDateKeepsIt()
+    {
+        Seed(1);
+        var vm = Shell();
+        vm.IntakeDisplayName = "花子";
+        vm.IntakeBirthDateText = "1990/2/10";
+        vm.IntakeGenderText = "女";
+        var chart = vm.LastChart!;
+        Assert.Equal(("花子", new DateOnly(1990, 2, 10), Gender.Female), (chart.Input.DisplayName, chart.Input.BirthDate, chart.Input.Gender));
+        Assert.Equal(chart.Annuals.Select(a => $"{a.Year}年"), vm.AnnualFortunes.Select(r => r.Year));
+
+        vm.IntakeBirthDateText = "15/06/1985";
+        Assert.Same(chart, vm.LastChart);
+        await vm.ExecuteReadingCommand.ExecuteAsync(null);
+        Assert.Contains("yyyy/MM/dd", vm.StatusMessage);
+        vm.CreateCustomerCommand.Execute(null);
+        Assert.Equal((1, 1), (vm.Customers.Count, InDb()));
+    }
+
+    [Fact]
+    public async Task ExecuteReading_WritesSectionsAndSavesSession()
+    {
+        Seed(1);
+        var vm = Shell();
+        await vm.ExecuteReadingCommand.ExecuteAsync(null);
+        Assert.Matches("【[^】]+】", vm.PreviewText);
+        Assert.Equal((vm.PreviewText, AppScreen.ChartWorkbench), (vm.ReadingEditorText, vm.SelectedScreen));
+        var session = Assert.Single(await new ListReadingSessionsUseCase(_db).ExecuteAsync(vm.SelectedCustomer!.CustomerId, 50));
+        Assert.Equal((vm.SelectedRuleSetId, "総合鑑定"), (session.RuleSetId, session.Theme));
+    }
+
+    [Fact]
+    public void Customers_TrialLimit_DeleteOnlyAfterYes()
+    {
+        Seed(ShellViewModel.TrialCustomerLimit - 1);
+        var vm = Shell();
+        vm.IntakeDisplayName = "追加 五郎";
+        vm.CreateCustomerCommand.Execute(null);
+        vm.IntakeDisplayName = "追加 六郎";
+        vm.CreateCustomerCommand.Execute(null);
+        Assert.Contains($"{ShellViewModel.TrialCustomerLimit}件まで", vm.StatusMessage);
+        Assert.Equal((5, 5), (vm.Customers.Count, InDb()));
+
+        vm.DeleteSelectedCustomerCommand.Execute(null);
+        Assert.Equal((1, 5, 5), (_dialogs.Asked, vm.Customers.Count, InDb()));
+        _dialogs.Yes = true;
+        vm.DeleteSelectedCustomerCommand.Execute(null);
+        Assert.Equal((4, 4), (vm.Customers.Count, InDb()));
+    }
+
+    [Fact]
+    public void PremiumScreen_FallsBackInProBuild()
+    {
+        var vm = Shell();
+        Assert.False(AppEdition.IsPremium);
+        vm.SelectedScreen = AppScreen.ReportStudio;
+        var fallback = vm.SelectedScreen;
+        vm.NavigateCommand.Execute(AppScreen.LiveCockpit);
+        Assert.Equal((AppScreen.Dashboard, AppScreen.Dashboard), (fallback, vm.SelectedScreen));
+    }
+
+    [Fact]
+    public void LockedLicence_KeepsActivationScreen()
+    {
+        Shell(); // first run
+        File.WriteAllText(P("license.token"), "FSLIC1.x");
+        var vm = Shell();
+        Assert.Equal((true, AppScreen.ManualActivation), (vm.IsLocked, vm.SelectedScreen));
+        vm.SelectedScreen = AppScreen.Dashboard;
+        vm.ActivationCodeInput = "FSLIC1.abc";
+        vm.ActivateCommand.Execute(null);
+        Assert.Equal((true, AppScreen.ManualActivation), (vm.IsLocked, vm.SelectedScreen));
+    }
+
+    [Fact]
+    public async Task PdfExport_WritesTrialPdfToChosenFolder()
+    {
+        var vm = Shell();
+        vm.AskPdfLocationEachTime = true;
+        await vm.ExportPdfReportCommand.ExecuteAsync(null);
+        Assert.Contains("キャンセル", vm.PdfStatusMessage);
+        _dialogs.Folder = Directory.CreateDirectory(P("pdf-out")).FullName;
+        await vm.ExportPdfReportCommand.ExecuteAsync(null);
+        var file = Assert.Single(Directory.GetFiles(_dialogs.Folder, "*.pdf"));
+        using var p = Process.Start(new ProcessStartInfo("pdftotext", $"\"{file}\" -") { RedirectStandardOutput = true })!;
+        Assert.Contains("【体験版・SAMPLE】", p.StandardOutput.ReadToEnd());
+    }
+
+    [Fact]
+    public async Task Assistant_ChatAndSocialPostOffline()
+    {
+        var vm = Shell();
+        vm.ChatInput = "生気って何？";
+        await vm.SendChatCommand.ExecuteAsync(null);
+        Assert.Equal(("", "オフライン", Unavailable), (vm.ChatInput, vm.RecommendedAiMode, vm.ChatMessages[^1].Text));
+
+        await vm.GenerateSocialPostCommand.ExecuteAsync(null);
+        Assert.Equal("オフライン文面で作成しました。", vm.SocialPostStatus);
+        Assert.Contains(vm.LastChart!.BaZhai.Best.Direction.Kanji(), vm.SocialPostDraftText);
+        Assert.DoesNotContain(vm.LastChart.Input.DisplayName, vm.SocialPostDraftText);
+    }
+
+    private sealed class Dialogs : IConfirmationDialog, ISaveLocationPicker
+    {
+        public bool Yes;
+        public int Asked;
+        public string? Folder;
+
+        public bool Confirm(string title, string message) => ++Asked > 0 && Yes;
+
+        public string? PickFolder(string title, string? initialFolder) => Folder;
+    }
+}
