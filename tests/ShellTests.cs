@@ -200,6 +200,165 @@ public sealed class ShellTests : IDisposable
         Assert.DoesNotContain(vm.LastChart.Input.DisplayName, vm.SocialPostDraftText);
     }
 
+    [Fact]
+    public void Xuankong_BoardFromHouseFacing()
+    {
+        var vm = Shell();
+        vm.HouseFacingDegreesText = "400";
+        vm.BuildXuankongCommand.Execute(null);
+        Assert.Contains("0〜360", vm.XuankongStatus);
+        Assert.Null(vm.LastChart!.Xuankong);
+
+        (vm.HouseFacingDegreesText, vm.HouseOccupancyYearText) = ("180", "2024");
+        vm.BuildXuankongCommand.Execute(null);
+        var x = vm.LastChart!.Xuankong!;
+        // Period 9, 子山午向: 4 at the centre flies forward (巽 is yang), so both 9s sit at the back (双星到坐).
+        Assert.Equal((9, "午", "子"), (x.Period, x.FacingMountain.Name, x.SittingMountain.Name));
+        Assert.Equal((9, 5, 4, 8, 9, 9), (x.Center.BaseStar, x.Center.MountainStar, x.Center.FacingStar, x.At(Direction8.South).FacingStar, x.At(Direction8.North).MountainStar, x.At(Direction8.North).FacingStar));
+        Assert.Equal((x.FacingLabel, 9, AppScreen.ChartDetails), (vm.Presenter!.XuankongLabel, vm.Presenter.FlyingStarCells.Count, vm.SelectedScreen));
+    }
+
+    [Fact]
+    public void Compatibility_OneToOneAndGroup()
+    {
+        Seed(3);
+        var vm = Shell();
+        vm.IntakeBirthDateText = "15/06/1985";
+        vm.ExecuteCompatibilityCommand.Execute(null);
+        Assert.Contains("yyyy/MM/dd", vm.StatusMessage);
+        Assert.Null(vm.LastCompatibility);
+
+        vm.IntakeBirthDateText = "1990/02/10";
+        var (a, b) = (vm.Customers[0].DisplayName, vm.Customers[1].DisplayName);
+        vm.ExecuteCompatibilityCommand.Execute(null);
+        Assert.Equal(($"{a} × {b} の相性を計算しました。", AppScreen.Compatibility), (vm.StatusMessage, vm.SelectedScreen));
+        Assert.NotEmpty(vm.LastCompatibility!.Themes);
+
+        vm.GroupMembers[0].IsSelected = true;
+        vm.ComputeGroupCompatibilityCommand.Execute(null);
+        Assert.Equal("メンバーを2名以上選んでください。", vm.GroupSummary);
+        foreach (var m in vm.GroupMembers) m.IsSelected = true;
+        vm.ComputeGroupCompatibilityCommand.Execute(null);
+        Assert.Equal([(a, b), (a, vm.Customers[2].DisplayName), (b, vm.Customers[2].DisplayName)], vm.GroupPairs.Select(p => (p.NameA, p.NameB)));
+        Assert.Equal($"3 名・3 組の相性を計算しました（平均スコア {(int)Math.Round(vm.GroupPairs.Average(p => p.Score))}）。", vm.GroupSummary);
+    }
+
+    [Fact]
+    public void RuleSetComparison_OneRowPerRuleSet()
+    {
+        var vm = Shell();
+        Assert.Equal(vm.RuleSets.Select(r => r.DisplayName), vm.RuleSetComparisonRows.Select(r => r.DisplayName));
+        var gua = vm.LastChart!.Gua;
+        var row = vm.RuleSetComparisonRows[0];
+        Assert.Equal(($"{gua.KuaNumber} {gua.Trigram.Kanji()}（{gua.HomeDirection.Kanji()}）", vm.LastChart.BaZhai.Best.Direction.Kanji(), "立春境界・標準条件"),
+            (row.Kua, row.BestDirection, row.DifferenceMemo));
+    }
+
+    [Fact]
+    public void Practice_AppointmentsAndRevenue()
+    {
+        Seed(1);
+        var vm = Shell();
+        vm.NewAppointmentDate = "来週";
+        vm.AddAppointmentCommand.Execute(null);
+        Assert.Equal(("予約日時は yyyy/MM/dd HH:mm 形式で入力してください。", 0), (vm.StatusMessage, vm.Appointments.Count));
+
+        (vm.NewAppointmentName, vm.NewAppointmentDate, vm.NewAppointmentFee) = ("山田", "2025/11/20 10:00", "8000");
+        vm.AddAppointmentCommand.Execute(null);
+        (vm.NewAppointmentDate, vm.NewAppointmentFee) = (DateTime.Now.ToString("yyyy/MM/dd HH:mm"), "12000");
+        vm.AddAppointmentCommand.Execute(null);
+
+        vm = Shell();
+        Assert.Equal([("顧客 1", 12000), ("山田", 8000)], vm.Appointments.Select(x => (x.CustomerName, x.Fee)));
+        Assert.StartsWith("今月 1 件 / 今月売上 12,000 円　｜　通算 2 件 / 20,000 円", vm.RevenueSummaryText);
+        Assert.Equal([(DateTime.Now.ToString("yyyy-MM"), 1, 12000L), ("2025-11", 1, 8000L)], vm.MonthlyRevenue.Select(r => (r.Month, r.Count, r.Revenue)));
+    }
+
+    // Premium-only screens: the Pro build (the default) must keep them closed; a build with
+    // -p:Edition=Premium runs the real path.
+    private static bool Premium => AppEdition.IsPremium;
+
+    [Fact]
+    public void MailReadingPack_DraftFromReading()
+    {
+        Seed(1);
+        var vm = Shell();
+        var m = vm.MailReadingPack;
+        m.GenerateDraftCommand.Execute(null);
+        if (!Premium)
+        {
+            Assert.Equal((false, "", MailReadingPackViewModel.PremiumOnlyMessage), (m.HasChart, m.DraftText, m.Status));
+            return;
+        }
+        Assert.Equal((true, vm.LastChart!.Input.DisplayName), (m.HasChart, m.Addressee));
+        Assert.StartsWith($"「{m.Categories[0].Label}」のドラフトを生成しました（本文 {m.CharCount}字", m.Status);
+        Assert.NotEmpty(m.DraftText);
+        vm.IntakeDisplayName = "別の 方";
+        Assert.Equal(("", "別の 方"), (m.DraftText, m.Addressee));
+    }
+
+    [Fact]
+    public void LiveCockpit_SaveListDeleteNote()
+    {
+        Seed(1);
+        var vm = Shell();
+        var lc = vm.LiveCockpit;
+        lc.NoteText = "寝室を北西へ";
+        lc.SaveNoteToHistoryCommand.Execute(null);
+        if (!Premium)
+        {
+            Assert.Equal((LiveCockpitViewModel.PremiumOnlyMessage, false), (lc.NoteStatus, File.Exists(P("cockpit.json"))));
+            return;
+        }
+        var store = new JsonCockpitNoteStore(P("cockpit.json"));
+        var id = vm.SelectedCustomer!.CustomerId;
+        lc.SelectedNote = Assert.Single(lc.NoteHistory);
+        Assert.Equal(("寝室を北西へ", lc.SelectedNote.EntryId), (lc.SelectedNote.Text, Assert.Single(store.Load(id)).EntryId));
+        lc.DeleteSelectedNoteCommand.Execute(null);
+        Assert.Single(store.Load(id));
+        _dialogs.Yes = true;
+        lc.DeleteSelectedNoteCommand.Execute(null);
+        Assert.Equal((0, 0), (lc.NoteHistory.Count, store.Load(id).Count));
+    }
+
+    [Fact]
+    public void PresentationMode_ShowsChartDirections()
+    {
+        var vm = Shell();
+        var p = vm.Presentation;
+        p.SelectThemeCommand.Execute(PresentationTheme.DirectionGuide);
+        vm.OpenPresentationModeCommand.Execute(null);
+        Assert.True(p.IsThemeDirectionGuide && !p.IsThemeChartMap);
+        Assert.Equal((Premium, Premium), (p.HasChart, vm.SelectedScreen == AppScreen.PresentationMode));
+        var expected = Premium ? vm.LastChart!.BaZhai.FourAuspicious.Select(d => d.Direction.Kanji()) : Enumerable.Empty<string>();
+        Assert.Equal(expected, p.AuspiciousRows.Select(r => r.Direction));
+    }
+
+    [Fact]
+    public void Library_AndReportStudioLayout()
+    {
+        var vm = Shell();
+        var lib = vm.Library;
+        (lib.SelectedCategory, lib.SearchText) = ("流年九星×本命卦", "一白水星");
+        var rs = vm.ReportStudio;
+        foreach (var c in rs.StandardChapters.Where(c => c.Key is "basic-info" or "xuankong")) c.IsEnabled = false;
+        rs.SaveCommand.Execute(null);
+        var saved = new JsonReportLayoutStore(P("layout.json")).Load();
+        if (!Premium)
+        {
+            Assert.Equal((LibraryViewerViewModel.PremiumOnlyMessage, 0), (lib.Status, lib.Entries.Count));
+            Assert.Equal((ReportStudioViewModel.PremiumOnlyMessage, null), (rs.Status, saved));
+            return;
+        }
+        Assert.True(lib.Entries.Count >= 8);
+        Assert.All(lib.Entries, e => Assert.True(e.Category == "流年九星×本命卦" && (e.Title + e.Body).Contains("一白水星")));
+        lib.OnlyThisChart = true;
+        Assert.Contains($"「{vm.LastChart!.Gua.Trigram.Kanji()}」", Assert.Single(lib.Entries).Title);
+
+        Assert.Equal([true, false], saved!.StandardChapters.Where(c => c.Key is "basic-info" or "xuankong").Select(c => c.Enabled));
+        Assert.False(Shell().ReportStudio.StandardChapters.Single(c => c.Key == "xuankong").IsEnabled);
+    }
+
     private sealed class Dialogs : IConfirmationDialog, ISaveLocationPicker
     {
         public bool Yes;
