@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using FengshuiPro.Application.Operations;
 using FengshuiPro.Application.Readings;
 using FengshuiPro.Core.Calculation;
@@ -9,7 +8,6 @@ using FengshuiPro.Rulesets;
 using FengshuiPro.Text;
 using FortuneKit.Application.Practice;
 using FortuneKit.Domain;
-using PdfSharp.Pdf.IO;
 
 namespace FengshuiPro.Tests;
 
@@ -23,15 +21,7 @@ public sealed class ExporterTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private static (int Pages, string Text) Read(string path)
-    {
-        Assert.Equal("%PDF", File.ReadAllText(path)[..4]);
-        using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
-        using var p = Process.Start(new ProcessStartInfo("pdftotext", $"\"{path}\" -") { RedirectStandardOutput = true })!;
-        var text = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return (doc.PageCount, text);
-    }
+    private static (int Pages, string Text) Read(string path) => PdfTests.Read(path);
 
     [Fact]
     public void LecturerKit_MasksByLevelAndPrintsAnswers()

@@ -27,7 +27,7 @@ public sealed class PdfTests : IDisposable
     private static FengshuiChart Chart(string name = "山田 太郎") => Reading.ComputeChart(Request(name));
 
     // Text of a written PDF as a reader sees it (pdftotext, poppler-utils).
-    private static (int Pages, string Text) Read(string path)
+    internal static (int Pages, string Text) Read(string path)
     {
         Assert.Equal("%PDF", File.ReadAllText(path)[..4]);
         using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);

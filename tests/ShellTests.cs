@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using FengshuiPro.Application.Operations;
 using FengshuiPro.Application.Readings;
 using FengshuiPro.Application.RuleSets;
@@ -182,8 +181,7 @@ public sealed class ShellTests : IDisposable
         _dialogs.Folder = Directory.CreateDirectory(P("pdf-out")).FullName;
         await vm.ExportPdfReportCommand.ExecuteAsync(null);
         var file = Assert.Single(Directory.GetFiles(_dialogs.Folder, "*.pdf"));
-        using var p = Process.Start(new ProcessStartInfo("pdftotext", $"\"{file}\" -") { RedirectStandardOutput = true })!;
-        Assert.Contains("【体験版・SAMPLE】", p.StandardOutput.ReadToEnd());
+        Assert.Contains("【体験版・SAMPLE】", PdfTests.Read(file).Text);
     }
 
     [Fact]

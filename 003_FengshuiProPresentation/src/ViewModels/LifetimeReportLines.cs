@@ -41,7 +41,7 @@ public static class FengshuiLifetimeReportLines
         for (var start = 1864 + (Math.Max(birthYear - 1864, 0) / 20) * 20; start <= birthYear + 100; start += 20)
         {
             var period = (start - 1864) / 20 % 9 + 1;
-            var home = chart.BaZhai.Directions.FirstOrDefault(d => NineStarBoards.For(period).FiveYellowDirection is { } fy && d.Direction == fy);
+            var home = NineStarBoards.For(period).FiveYellowDirection is { } fy ? chart.BaZhai.Of(fy) : null;
             lines.Add(new(FengshuiLifetimeReport.GroupSanyuan, $"{period}運（{start}〜{start + 19}年）", $"{period}・{NineStarBoards.ShortName(period)}",
                 $"{Math.Max(start - birthYear, 0)}〜{Math.Min(start + 19 - birthYear, 100)}歳に重なる" +
                 (home is null ? "" : $"／この運の五黄は{home.Direction.Kanji()}（本命卦では{home.Star.Kanji()}）")));
