@@ -61,4 +61,14 @@ public class EngineTests
         Assert.Equal(1981, Chart(1982, 1, 16, Gender.Male, "FENGSHUI_LUNAR").Gua.EffectiveYear);
         Assert.Throws<ArgumentOutOfRangeException>(() => Chart(1890, 6, 15, Gender.Male, "FENGSHUI_LUNAR"));
     }
+
+    [Fact]
+    public void MonthlyCentreStarsStartFromTheYearBranchAndGoBack()
+    {
+        var c = Chart(1979, 11, 3, Gender.Female);
+        var rows = Engine.BuildMonthlyFortunes(c, 2026);
+        Assert.Equal([8, 7, 6, 5, 4, 3, 2, 1, 9, 8, 7, 6], rows.Select(r => r.CenterStar));
+        Assert.Equal((2027, 1), (rows[11].Year, rows[11].Month));
+        Assert.Equal((5, 2), (Engine.BuildMonthlyFortunes(c, 2024)[0].CenterStar, Engine.BuildMonthlyFortunes(c, 2025)[0].CenterStar));
+    }
 }

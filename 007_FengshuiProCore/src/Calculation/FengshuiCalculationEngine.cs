@@ -117,7 +117,7 @@ public sealed class FengshuiCalculationEngine : IFengshuiCalculationEngine
     public IReadOnlyList<MonthlyRow> BuildMonthlyFortunes(FengshuiChart chart, int year)
     {
         // 寅月（2月）の中宮：子午卯酉年＝八白、辰戌丑未年＝五黄、寅申巳亥年＝二黒。以後月ごとに一つ退く。
-        var first = (int)FengshuiStarTables.YearBranch(year) % 3 switch { 0 => 8, 1 => 5, _ => 2 };
+        var first = ((int)FengshuiStarTables.YearBranch(year) % 3) switch { 0 => 8, 1 => 5, _ => 2 };
         return Enumerable.Range(1, 12).Select(m =>
         {
             var center = Wrap9(first - (m - 1));
