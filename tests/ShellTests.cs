@@ -55,9 +55,9 @@ public sealed class ShellTests : IDisposable
 
     private int InDb() => new SearchCustomersUseCase(_db).ExecuteAsync(new CustomerSearchQuery("", 100, 0)).Result.Count;
 
-    private ShellViewModel Shell()
+    private ShellViewModel Shell(string pem = Pem, ILicenseService? service = null)
     {
-        var lic = new LicenseManager(new LicenseService(), Pem, P("license.token"));
+        var lic = new LicenseManager(service ?? new LicenseService(), pem, P("license.token"));
         var state = new JsonAppStateStore(P("state.json"));
         var users = new JsonUserRuleSetStore(P("rules.json"));
         var rules = new DefaultRuleSetCatalog(users);
@@ -169,6 +169,35 @@ public sealed class ShellTests : IDisposable
         vm.ActivationCodeInput = "FSLIC1.abc";
         vm.ActivateCommand.Execute(null);
         Assert.Equal((true, AppScreen.ManualActivation), (vm.IsLocked, vm.SelectedScreen));
+    }
+
+    [Fact]
+    public void ActivationRequestCode_IssuedTokenActivatesThisDeviceOnly()
+    {
+        var keys = P("keys");
+        LicenseCli.GenerateKeys(keys);
+        var pem = File.ReadAllText(Path.Combine(keys, LicenseCli.PublicKeyFile));
+        var vm = Shell(pem);
+        File.WriteAllText(P("request.txt"), vm.ActivationRequestCode);
+        Assert.True(LicenseCli.IssueToken(keys, P("request.txt"), "purchase", P("token.txt")));
+        var other = Shell(pem, new OtherDevice());
+        other.ActivationCodeInput = vm.ActivationCodeInput = File.ReadAllText(P("token.txt"));
+        other.ActivateCommand.Execute(null);
+        Assert.Equal((false, "この端末向けに発行された認証コードではありません。"), (other.IsActivated, other.StatusMessage));
+        vm.ActivateCommand.Execute(null);
+        Assert.Equal((true, AppScreen.Dashboard), (vm.IsActivated, vm.SelectedScreen));
+    }
+
+    // 別の端末：照合に使う端末情報だけが違う
+    private sealed class OtherDevice : ILicenseService
+    {
+        private readonly LicenseService _s = new();
+        public string CurrentDeviceInfo => "OTHER-PC|someone";
+        public string DeviceIdOf(string deviceInfo) => _s.DeviceIdOf(deviceInfo);
+        public ManualActivationRequest CreateRequest(string product, string deviceInfo) => _s.CreateRequest(product, deviceInfo);
+        public ManualActivationRequest ParseRequest(string requestCode) => _s.ParseRequest(requestCode);
+        public string Sign(LicenseToken token, string privateKeyPem) => _s.Sign(token, privateKeyPem);
+        public LicenseToken? Verify(string code, string publicKeyPem, out string reason) => _s.Verify(code, publicKeyPem, out reason);
     }
 
     [Fact]
