@@ -62,6 +62,8 @@ public sealed class ExporterTests : IDisposable
         var text = Read(new MailReadingPdfExporter().Export(request).OutputPath).Text;
         Assert.Contains("山田 太郎", text);
         Assert.Contains(category.Label, text);
+        Assert.Contains("【本命卦の総論", text);
+        Assert.DoesNotContain("【】", text);
         Assert.Throws<ArgumentException>(() => new MailReadingPdfExporter().Export(request with { DraftBody = " " }));
     }
 
