@@ -3,7 +3,10 @@ using FengshuiPro.Application.Operations;
 using FengshuiPro.Application.Readings;
 using FengshuiPro.Core.Calculation;
 using FengshuiPro.Core.Domain;
+using FengshuiPro.Core.Services;
 using FengshuiPro.Pdf;
+using FengshuiPro.Presentation.Navigation;
+using FengshuiPro.Presentation.ViewModels;
 using FengshuiPro.Rulesets;
 using FengshuiPro.Text;
 using FortuneKit.Application.Operations;
@@ -88,5 +91,26 @@ public sealed class PdfTests : IDisposable
         var ics = new IcsExporter().Export(new IcsExportRequest(appointments, new DateOnly(2026, 4, 1), 30, _dir));
         Assert.Equal(2, ics.EventCount);
         Assert.Equal(2, File.ReadAllText(ics.OutputPath).Split("BEGIN:VEVENT").Length - 1);
+    }
+
+    // Lines as App's sample export builds them: premium-only, so the Pro build gets none.
+    [Fact]
+    public async Task LifetimeReport_FillsHouseGridAndLibraryTables()
+    {
+        var chart = Engine.Calculate(new BirthProfile("山田 太郎", new DateOnly(1985, 6, 15), new TimeOnly(10, 30), Gender.Male),
+            new DefaultRuleSetCatalog().GetRequired("FENGSHUI_STANDARD").Profile, null, new XuankongInput(180, 2024));
+        var lines = ShellViewModel.BuildLifetimeReportLines(chart, Engine);
+        if (!AppEdition.IsPremium)
+        {
+            Assert.Empty(lines);
+            return;
+        }
+        var request = new ReportExportRequest("山田 太郎", FengshuiLifetimeReport.Theme, "標準", Reading.Execute(Request()).ReadingText, lines, _dir, ReportExportKind.BaZhai);
+        var text = Read((await new FengshuiPdfReportExporter().ExportAsync(request)).OutputPath).Text.Replace(" ", "");
+        Assert.All(chart.Xuankong!.Palaces, p => Assert.Contains($"運{p.BaseStar}・山{p.MountainStar}・向{p.FacingStar}", text));
+        Assert.Matches("太歳＝.{1,2}（運\\d・山\\d・向\\d）", text);
+        foreach (var row in new[] { "流年の中宮星×本命卦の深読み", "三元九運の深読み", "玄関×生気", "「靴と傘の置き方」" })
+            Assert.Contains(row, text);
+        Assert.DoesNotContain("本命卦×分野の深読み", text);
     }
 }

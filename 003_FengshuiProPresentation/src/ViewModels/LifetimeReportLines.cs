@@ -2,11 +2,13 @@
  * Builds the rows of the lifetime report from the chart and the engine: the life axis of the
  * benming gua, the life area of each of the eight directions, one summary per age period with its
  * yearly rows (from the lifetime curve), the three-cycle nine periods that the life overlaps, and,
- * when a house is registered, the house board with the next ten years.
+ * when a house is registered, the house board and its nine palaces with the next ten years. The
+ * text-library deep readings are added where the libraries hold a text.
  */
 using FengshuiPro.Application.Operations;
 using FengshuiPro.Core.Domain;
 using FengshuiPro.Core.Services;
+using FengshuiPro.Text.Library;
 using FortuneKit.Application.Operations;
 
 namespace FengshuiPro.Presentation.ViewModels;
@@ -24,6 +26,24 @@ public static class FengshuiLifetimeReportLines
         foreach (var d in chart.BaZhai.Directions)
             lines.Add(new(FengshuiLifetimeReport.GroupDirectionLife, d.Direction.Kanji(), $"{d.Star.Kanji()}（{d.Star.RankLabel()}）",
                 (d.IsAuspicious ? "活かす：" : "備える：") + d.Star.DomainText()));
+
+        // 解説文庫の深読み（文庫に文がない組は出さない）。
+        foreach (var key in PremiumReadingKeys.DomainKeys)
+            if (GuaDomainLibrary.Find(gua.Trigram, key) is { } e)
+                lines.Add(new(FengshuiLifetimeReport.GroupDeepDomain, PremiumReadingKeys.DomainLabel(key), e.Title, e.Body));
+        foreach (var d in chart.BaZhai.Directions)
+            if (GuaDirectionLibrary.Find(gua.Trigram, d.Direction) is { } e)
+                lines.Add(new(FengshuiLifetimeReport.GroupDeepDirection, d.Direction.Kanji(), d.Star.Kanji(), e.Body));
+        foreach (var d in new[] { chart.BaZhai.Best, chart.BaZhai.Worst })
+            foreach (var key in PremiumReadingKeys.RoomKeys)
+                if (StarRoomLibrary.Find(d.Star, key) is { } e)
+                    lines.Add(new(FengshuiLifetimeReport.GroupDeepRoom, $"{PremiumReadingKeys.RoomLabel(key)}×{d.Star.Kanji()}", d.Direction.Kanji(), e.Body));
+        for (var star = 1; star <= 9; star++)
+            if (AnnualStarGuaLibrary.Find(gua.Trigram, star) is { } e)
+                lines.Add(new(FengshuiLifetimeReport.GroupDeepAnnual, $"{star}・{NineStarBoards.ShortName(star)}", $"{gua.KuaNumber} {gua.Trigram.Kanji()}", e.Body));
+        var theme = 0;
+        foreach (var e in HomeCareThemeLibrary.Entries)
+            lines.Add(new(FengshuiLifetimeReport.GroupDeepHome, $"{++theme}", e.Title.Replace(e.Category, ""), e.Body));
 
         var points = FengshuiLifetimeCurve.Compute(chart, engine);
         foreach (var block in FengshuiLifetimeCurve.BlockAverages(points))
@@ -45,14 +65,23 @@ public static class FengshuiLifetimeReportLines
             lines.Add(new(FengshuiLifetimeReport.GroupSanyuan, $"{period}運（{start}〜{start + 19}年）", $"{period}・{NineStarBoards.ShortName(period)}",
                 $"{Math.Max(start - birthYear, 0)}〜{Math.Min(start + 19 - birthYear, 100)}歳に重なる" +
                 (home is null ? "" : $"／この運の五黄は{home.Direction.Kanji()}（本命卦では{home.Star.Kanji()}）")));
+            if (SanyuanPeriodLibrary.Find(period) is { } e)
+                lines.Add(new(FengshuiLifetimeReport.GroupDeepPeriod, $"{period}運", $"{period}・{NineStarBoards.ShortName(period)}", e.Body));
         }
 
         if (chart.Xuankong is { } xk)
         {
             lines.Add(new(FengshuiLifetimeReport.GroupXuankongHouse, "現住居", $"{xk.FacingLabel}（入居の運は{xk.Period}運）", "九宮の運星・山星・向星と流年の巡りを合わせて読みます。"));
+            string Stars(FlyingStarPalace p) => $"運{p.BaseStar}・山{p.MountainStar}・向{p.FacingStar}";
+            foreach (var p in xk.Palaces)
+            {
+                lines.Add(new(FengshuiLifetimeReport.GroupXuankongPalace, p.PositionLabel, Stars(p), ""));
+                if (XuankongPairLibrary.Find(p.MountainStar, p.FacingStar) is { } e)
+                    lines.Add(new(FengshuiLifetimeReport.GroupDeepXuankong, p.PositionLabel, $"山{p.MountainStar}・向{p.FacingStar}", e.Body));
+            }
             foreach (var row in engine.BuildAnnualRange(chart, DateTime.Now.Year, 10))
                 lines.Add(new(FengshuiLifetimeReport.GroupXuankongYears, $"{row.Year}年", $"{row.CenterStar}・{NineStarBoards.ShortName(row.CenterStar)}",
-                    $"太歳＝{row.GrandDukeDirection.Kanji()}／歳破＝{row.YearBreakerDirection.Kanji()}"));
+                    $"太歳＝{row.GrandDukeDirection.Kanji()}（{Stars(xk.At(row.GrandDukeDirection))}）／歳破＝{row.YearBreakerDirection.Kanji()}（{Stars(xk.At(row.YearBreakerDirection))}）"));
         }
         return lines;
     }
