@@ -129,6 +129,19 @@ public sealed class ShellTests : IDisposable
     }
 
     [Fact]
+    public async Task PdfPreview_RendersEveryPageAsPng()
+    {
+        Seed(1);
+        var vm = Shell();
+        await vm.ExecuteReadingCommand.ExecuteAsync(null);
+        await vm.RefreshPreviewCommand.ExecuteAsync("summary");
+        Assert.StartsWith($"全{vm.PreviewPages.Count}ページ", vm.PreviewStatus);
+        Assert.NotEmpty(vm.PreviewPages);
+        // 150 DPI の A4 幅（PNG の IHDR の幅）
+        Assert.All(vm.PreviewPages, p => Assert.Equal(1240, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(16))));
+    }
+
+    [Fact]
     public void Customers_TrialLimit_DeleteOnlyAfterYes()
     {
         Seed(ShellViewModel.TrialCustomerLimit - 1);
@@ -151,11 +164,10 @@ public sealed class ShellTests : IDisposable
     public void PremiumScreen_FallsBackInProBuild()
     {
         var vm = Shell();
-        Assert.False(AppEdition.IsPremium);
         vm.SelectedScreen = AppScreen.ReportStudio;
-        var fallback = vm.SelectedScreen;
+        var first = vm.SelectedScreen;
         vm.NavigateCommand.Execute(AppScreen.LiveCockpit);
-        Assert.Equal((AppScreen.Dashboard, AppScreen.Dashboard), (fallback, vm.SelectedScreen));
+        Assert.Equal(AppEdition.IsPremium ? (AppScreen.ReportStudio, AppScreen.LiveCockpit) : (AppScreen.Dashboard, AppScreen.Dashboard), (first, vm.SelectedScreen));
     }
 
     [Fact]

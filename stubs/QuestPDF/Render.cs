@@ -1,6 +1,5 @@
 // Stands in for QuestPDF (not served here): pagination and PDF output through PDFsharp. Page images (GenerateImages)
-// are rasterised from the PDF by `pdftoppm` (Debian package poppler-utils), which must be on PATH.
-using System.Diagnostics;
+// are rendered from the PDF by PDFtoImage (PDFium and SkiaSharp).
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using QuestPDF.Fluent;
@@ -62,21 +61,9 @@ internal static class Renderer
     }
 
     /// <summary>One PNG per page, in page order.</summary>
-    public static IEnumerable<byte[]> Rasterize(byte[] pdf, int dpi)
-    {
-        var dir = Directory.CreateTempSubdirectory("pdfpages");
-        try
+    public static IEnumerable<byte[]> Rasterize(byte[] pdf, int dpi) =>
+        PDFtoImage.Conversion.ToImages(pdf, options: new PDFtoImage.RenderOptions(Dpi: dpi)).Select(b =>
         {
-            var file = Path.Combine(dir.FullName, "doc.pdf");
-            File.WriteAllBytes(file, pdf);
-            var psi = new ProcessStartInfo("pdftoppm", ["-png", "-r", dpi.ToString(), file, Path.Combine(dir.FullName, "p")]) { RedirectStandardError = true };
-            Process p;
-            try { p = Process.Start(psi)!; }
-            catch (Exception e) { throw new InvalidOperationException("Page images need pdftoppm (poppler-utils) on PATH.", e); }
-            var err = p.StandardError.ReadToEnd(); p.WaitForExit();
-            if (p.ExitCode != 0) throw new InvalidOperationException("pdftoppm failed: " + err);
-            return dir.GetFiles("p-*.png").OrderBy(f => int.Parse(f.Name[2..^4])).Select(f => File.ReadAllBytes(f.FullName)).ToList();
-        }
-        finally { dir.Delete(true); }
-    }
+            using (b) using (var data = b.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100)) return data.ToArray();
+        }).ToList();
 }
