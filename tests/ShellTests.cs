@@ -161,7 +161,7 @@ public sealed class ShellTests : IDisposable
     }
 
     [Fact]
-    public void PremiumScreen_FallsBackInProBuild()
+    public void PremiumScreen_OpensInPremiumBuild_FallsBackInPro()
     {
         var vm = Shell();
         vm.SelectedScreen = AppScreen.ReportStudio;
