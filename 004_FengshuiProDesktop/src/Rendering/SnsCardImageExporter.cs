@@ -35,7 +35,8 @@ public sealed class SnsCardImageExporter : ISnsCardImageExporter
         return new SnsCardExportResult(path, width, height, new FileInfo(path).Length);
     }
 
-    public IReadOnlyList<SnsCardExportResult> ExportWeek(SnsCardExportRequest request) => new[] { Export(request) };
+    public IReadOnlyList<SnsCardExportResult> ExportWeek(SnsCardExportRequest request) =>
+        Enumerable.Range(0, 7).Select(day => Export(request with { Date = request.Date.AddDays(day) })).ToList();
 
     private static (int Width, int Height) SizeOf(SnsCardSizeKind size) => size == SnsCardSizeKind.Square ? (1080, 1080) : (1080, 1920);
 
