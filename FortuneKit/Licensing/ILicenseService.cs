@@ -24,5 +24,8 @@ public interface ILicenseManager
 
     LicenseStatus Activate(string code);
 
+    /// <summary>認証コードの照合に使う、この端末の情報。</summary>
+    string CurrentDeviceInfo { get; }
+
     ManualActivationRequest CreateRequest(string product, string deviceInfo);
 }

@@ -48,6 +48,8 @@ public sealed class LicenseManager : ILicenseManager
         return status;
     }
 
+    public string CurrentDeviceInfo => _service.CurrentDeviceInfo;
+
     public ManualActivationRequest CreateRequest(string product, string deviceInfo) => _service.CreateRequest(product, deviceInfo);
 
     private LicenseStatus Check(string code)

@@ -7,6 +7,9 @@ public sealed class CreateManualActivationRequestUseCase
 
     public CreateManualActivationRequestUseCase(ILicenseManager manager) => _manager = manager;
 
+    /// <summary>この端末の情報（認証コードの照合と同じもの）。</summary>
+    public string CurrentDeviceInfo => _manager.CurrentDeviceInfo;
+
     public ManualActivationRequest Execute(string product, string deviceInfo) => _manager.CreateRequest(product, deviceInfo);
 }
 

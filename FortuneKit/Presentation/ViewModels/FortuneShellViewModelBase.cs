@@ -173,9 +173,9 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     [ObservableProperty]
     private string _activationCodeInput = "";
 
-    /// <summary>この端末の申請コード（製品名と端末名・ユーザー名から作る。認証の照合と同じ端末情報）。</summary>
+    /// <summary>この端末の申請コード（製品名と、認証の照合に使う端末情報から作る）。</summary>
     public string ActivationRequestCode =>
-        _activationRequestCode ??= _createManualActivation.Execute(ProductName, Environment.MachineName + "|" + Environment.UserName).RequestCode;
+        _activationRequestCode ??= _createManualActivation.Execute(ProductName, _createManualActivation.CurrentDeviceInfo).RequestCode;
     private string? _activationRequestCode;
 
     [RelayCommand]
