@@ -62,10 +62,13 @@ public class OperationsTests
     [Fact]
     public void TakujitsuClampsDaysAndKeepsOnlyGoodDaysAwayFromBadDirections()
     {
-        var result = FengshuiTakujitsuBuilder.Build(Reading.ComputeChart(Request()), Engine, FengshuiTakujitsuPurpose.Move, new DateOnly(2026, 3, 1), 400);
+        var chart = Reading.ComputeChart(Request());
+        var result = FengshuiTakujitsuBuilder.Build(chart, Engine, FengshuiTakujitsuPurpose.Move, new DateOnly(2026, 3, 1), 400);
         Assert.All(result.Candidates, d => Assert.Contains(d.Mark, new[] { "◎", "○" }));
         Assert.InRange(result.Candidates.Count + result.AvoidDayCount, 1, FengshuiTakujitsuBuilder.MaxDays);
         Assert.Equal(7, FengshuiTakujitsuBuilder.ClampDays(3));
+        // 2000-01-01 は戊午の日、1949-10-01 は甲子の日
+        Assert.Equal(("午", "子"), (FengshuiDayMarks.Evaluate(chart, new DateOnly(2000, 1, 1)).Branch, FengshuiDayMarks.Evaluate(chart, new DateOnly(1949, 10, 1)).Branch));
     }
 
     [Fact]

@@ -25,9 +25,9 @@ public static class FengshuiDayMarks
         // the switch fall back to Zi.
         int bestIdx = (int)DirectionToBranch(chart.BaZhai.Best.Direction);
         int worstIdx = (int)DirectionToBranch(chart.BaZhai.Worst.Direction);
-        // DayNumber counts days from 0001-01-01 and is never negative, so the remainder is always
-        // 0–11. For example, DayNumber 739000 gives 4.
-        int sexagenary = date.DayNumber % 12;
+        // DayNumber counts days from 0001-01-01 (a 卯 day, index 3) and is never negative, so the
+        // remainder is always 0–11. For example, DayNumber 739000 gives 7.
+        int sexagenary = (date.DayNumber + 3) % 12;
 
         string mark;
         string note;

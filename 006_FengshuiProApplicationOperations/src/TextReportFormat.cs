@@ -3,12 +3,9 @@
  */
 namespace FengshuiPro.Application.Operations;
 
-/// <summary>文章レポートの出力形式（テキストドラフト帳票の出力先形式）。</summary>
+/// <summary>文章レポートの出力形式。</summary>
 public enum TextReportFormat
 {
     Txt = 0,
     Rtf = 1,
-    Pdf,
-    Excel,
-    Html,
 }
