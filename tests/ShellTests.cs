@@ -157,7 +157,7 @@ public sealed class ShellTests : IDisposable
         Assert.Equal((1, 5, 5), (_dialogs.Asked, vm.Customers.Count, InDb()));
         _dialogs.Yes = true;
         vm.DeleteSelectedCustomerCommand.Execute(null);
-        Assert.Equal((4, 4), (vm.Customers.Count, InDb()));
+        Assert.Equal((4, 4, 4), (vm.Customers.Count, InDb(), vm.GroupMembers.Count));
     }
 
     [Fact]
@@ -332,6 +332,10 @@ public sealed class ShellTests : IDisposable
         Assert.Equal((true, vm.LastChart!.Input.DisplayName), (m.HasChart, m.Addressee));
         Assert.StartsWith($"「{m.Categories[0].Label}」のドラフトを生成しました（本文 {m.CharCount}字", m.Status);
         Assert.NotEmpty(m.DraftText);
+        m.SelectedCategoryId = m.Categories[1].Id;
+        m.ExportPdfCommand.Execute(null);
+        Assert.Equal(("", "先に「ドラフトを生成」してください。"), (m.DraftText, m.Status));
+        m.GenerateDraftCommand.Execute(null);
         vm.IntakeDisplayName = "別の 方";
         Assert.Equal(("", "別の 方"), (m.DraftText, m.Addressee));
     }

@@ -257,8 +257,7 @@ public static class MailDraftBuilder
         // Filtering by index restores document order, so priority only decides which sections are
         // chosen, not where they appear.
         var ordered = sections.Where((_, i) => usedIndex.Contains(i)).ToList();
-        // CharCount counts the blank-line separators, which the running total does not include, so
-        // three sections give a text four characters longer than total.
+        // The running total includes the blank-line separators, so CharCount equals total.
         var text = string.Join("\n\n", ordered.Select(s => s.Heading + "\n" + s.Body));
 
         return new MailDraftResult(
@@ -278,10 +277,11 @@ public static class MailDraftBuilder
                 return;
             }
 
-            var add = SectionLength(sections[i]);
-            // A section fits when the total plus its length is at most upperBound: with 1000 used
-            // of an upper bound of 1150, a 150-character section fits but a 151-character one does
-            // not.
+            // Every section after the first also brings its "\n\n" separator.
+            var add = SectionLength(sections[i]) + (usedIndex.Count > 0 ? 2 : 0);
+            // A section fits when the total plus its length and separator is at most upperBound:
+            // with 1000 used of an upper bound of 1150, a 148-character section fits but a
+            // 149-character one does not.
             if (total + add > upperBound)
             {
                 return;

@@ -2,7 +2,8 @@
  * Runs a reading for the charted client under the chosen category's theme. It shapes the result
  * into a mail draft near the target length, then exports that draft with filled greeting, closing
  * and disclaimer templates as a PDF. SetChart must come before GenerateDraft: it caches the birth
- * profile and a subject key, and clears the draft whenever the customer or key changes. ExportPdf
+ * profile and a subject key, and clears the draft whenever the customer or key changes, as changing
+ * the category or target length does. ExportPdf
  * refuses a blank draft, so a draft from an earlier client cannot be exported. Every command first
  * checks the premium edition; otherwise it only sets a status message.
  */
@@ -169,6 +170,22 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
 
     private string? _autoFilledAddressee;
 
+    // 用途・目標文字数が変わったらパックを空きに戻す（別の用途で生成した本文の出力を防ぐ）
+    partial void OnSelectedCategoryIdChanged(string value) => ClearDraftForNewSettings();
+
+    partial void OnTargetCharsChanged(int value) => ClearDraftForNewSettings();
+
+    private void ClearDraftForNewSettings()
+    {
+        if (!string.IsNullOrEmpty(DraftText))
+        {
+            Status = "用途または目標文字数が変わりました。「ドラフトを生成」を押してから出力してください。";
+        }
+
+        DraftText = "";
+        CharCount = 0;
+    }
+
     [RelayCommand]
     private void GenerateDraft()
     {
@@ -237,8 +254,8 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
             return;
         }
 
-        // This guard, together with SetChart clearing the draft on a subject change, is what
-        // blocks exporting a stale pack.
+        // This guard, together with clearing the draft on a subject, category or length change, is
+        // what blocks exporting a stale pack.
         if (string.IsNullOrWhiteSpace(DraftText))
         {
             Status = "先に「ドラフトを生成」してください。";

@@ -562,8 +562,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     public ObservableCollection<NavItem> NavItems { get; }
 
     /// <summary>
-    /// LoadCustomers rebuilds both Customers and GroupMembers from the same items, and
-    /// CreateCustomer inserts into both at the front.
+    /// LoadCustomers rebuilds both Customers and GroupMembers from the same items,
+    /// CreateCustomer inserts into both at the front, and DeleteSelectedCustomer removes from both.
     /// </summary>
     public ObservableCollection<CustomerListItem> Customers { get; } = new();
 
@@ -836,10 +836,14 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             return;
         }
 
-        // Removing the item and selecting the first remaining one fires the selection handler,
-        // which reloads the intake, chart and history. With an empty list the selection becomes
-        // null.
+        // Removing the item from both lists and selecting the first remaining one fires the
+        // selection handler, which reloads the intake, chart and history. With an empty list the
+        // selection becomes null.
         Customers.Remove(customer);
+        foreach (var member in GroupMembers.Where(m => m.Customer == customer).ToList())
+        {
+            GroupMembers.Remove(member);
+        }
         SelectedCustomer = Customers.FirstOrDefault();
         StatusMessage = $"顧客「{customer.DisplayName}」を削除しました。";
     }
