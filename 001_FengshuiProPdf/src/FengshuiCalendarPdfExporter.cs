@@ -99,7 +99,7 @@ public sealed class FengshuiCalendarPdfExporter : IFengshuiCalendarPdfExporter
                     PdfReportComponents.AddKeyValueRow(table, ctx, "お名前", request.CustomerName + " 様");
                     PdfReportComponents.AddKeyValueRow(table, ctx, "本命卦", ToolsPdfCommon.GuaLabel(chart));
                     PdfReportComponents.AddKeyValueRow(table, ctx, "流年中宮",
-                        annual.CenterStar + "・" + NineStarBoards.ShortName(annual.CenterStar) + "（" + request.Year + "年は立春の目安日 2月4日頃から翌年の小寒の頃まで）");
+                        annual.CenterStar + "・" + NineStarBoards.ShortName(annual.CenterStar) + "（" + request.Year + "年は立春の目安日 2月4日頃から翌年の節分の頃まで）");
                     PdfReportComponents.AddKeyValueRow(table, ctx, "太歳の方位",
                         annual.GrandDuke.Kanji() + "（本命卦では" + annual.GrandDukeStar.Kanji() + "・" + annual.GrandDukeStar.RankLabel() + "）");
                     PdfReportComponents.AddKeyValueRow(table, ctx, "歳破の方位",
