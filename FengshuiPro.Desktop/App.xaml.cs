@@ -1098,11 +1098,11 @@ public partial class App : System.Windows.Application
         bool goldenAllMatch = true;
         foreach (var (label, name, year, month, day, gender, expectedKua, expectedTrigram, expectedBest) in BenmingGoldens)
         {
-            var gp = new BirthProfile(name, new DateOnly(year, month, day), new TimeOnly(12, 0), gender);
-            var gc = engine.Calculate(gp, ruleSet.Profile);
-            var g = gc.Gua;
-            var longevity = gc.BaZhai.Best.Direction.Kanji();
-            var match = g.KuaNumber == expectedKua && g.Trigram.Kanji() == expectedTrigram && longevity == expectedBest;
+            var goldenProfile = new BirthProfile(name, new DateOnly(year, month, day), new TimeOnly(12, 0), gender);
+            var goldenChart = engine.Calculate(goldenProfile, ruleSet.Profile);
+            var gua = goldenChart.Gua;
+            var bestDirection = goldenChart.BaZhai.Best.Direction.Kanji();
+            var match = gua.KuaNumber == expectedKua && gua.Trigram.Kanji() == expectedTrigram && bestDirection == expectedBest;
             if (!match)
             {
                 goldenAllMatch = false;
@@ -1113,7 +1113,7 @@ public partial class App : System.Windows.Application
                 Id = label,
                 Input = name,
                 Expected = $"{expectedKua} {expectedTrigram}／生気 {expectedBest}",
-                Actual = $"{g.KuaNumber} {g.Trigram.Kanji()}（{g.HomeDirection.Kanji()}）／{g.Group.Label()}／生気 {longevity}",
+                Actual = $"{gua.KuaNumber} {gua.Trigram.Kanji()}（{gua.HomeDirection.Kanji()}）／{gua.Group.Label()}／生気 {bestDirection}",
                 Match = match ? "MATCH" : "NG"
             });
         }
