@@ -1119,14 +1119,14 @@ public partial class App : System.Windows.Application
         }
 
         // 鑑定の実行確認
-        ((System.Windows.Input.ICommand)shell.StartWorkCommand).Execute(null);
+        shell.StartWorkCommand.Execute(null);
         shell.IsActivated = true;
         shell.IntakeDisplayName = "サンプル 太郎";
         shell.IntakeBirthDateText = "1985/06/15";
         shell.IntakeBirthTimeText = "10:30";
         shell.IntakeGenderText = "男";
         shell.SelectedCustomer = shell.Customers.FirstOrDefault();
-        ((System.Windows.Input.ICommand)shell.ExecuteReadingCommand).Execute(null);
+        shell.ExecuteReadingCommand.Execute(null);
         for (var i = 0; i < 50 && string.IsNullOrEmpty(shell.PreviewText); i++)
         {
             Thread.Sleep(100);
