@@ -497,7 +497,7 @@ public partial class App : System.Windows.Application
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
 
         // 命盤図（SVG）を添える
-        var reportQr = shell.Presenter is { } p ? ChartSvgBuilder.Build(p) : null;
+        var chartSvgs = shell.Presenter is { } p ? ChartSvgBuilder.Build(p) : null;
 
         string sampleCustomerName, sampleReadingLabel, sampleReadingText;
         IReadOnlyList<FortuneKit.Application.Operations.ReadingLineDto> sampleLines;
@@ -512,7 +512,7 @@ public partial class App : System.Windows.Application
             sampleReadingLabel = "相性鑑定";
             sampleReadingText = compGen.Generate(chart, chart2, compat);
             sampleLines = ShellViewModel.BuildCompatibilityReportLines(chart, chart2, compat);
-            reportQr = null;   // 相性鑑定では命盤図を添えない
+            chartSvgs = null;   // 相性鑑定では命盤図を添えない
         }
         else
         {
@@ -542,7 +542,7 @@ public partial class App : System.Windows.Application
             fullDirectory,
             kind,
             profile,
-            reportQr,
+            chartSvgs,
             isTrial)).GetAwaiter().GetResult();
 
         var outputName = isLifelongKind ? "sample-lifetime-pdf-result.json"
