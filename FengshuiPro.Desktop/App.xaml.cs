@@ -1326,7 +1326,7 @@ public partial class App : System.Windows.Application
         };
         var request = ReadToolRequest(provider.GetRequiredService<ShellViewModel>(), args);
         var readingUseCase = provider.GetRequiredService<FengshuiPro.Application.Readings.ExecuteReadingUseCase>();
-        var chart = readingUseCase.Execute(request with { Theme = "総合鑑定" });
+        var reading = readingUseCase.Execute(request with { Theme = "総合鑑定" });
         var ruleSetName = provider.GetRequiredService<IRuleSetCatalog>().GetRequired(request.RuleSetId).DisplayName;
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
         var exporter = provider.GetRequiredService<FengshuiPro.Application.Operations.ITextReportExporter>();
@@ -1334,8 +1334,8 @@ public partial class App : System.Windows.Application
             request.DisplayName,
             "総合鑑定",
             ruleSetName,
-            chart.ReadingText,
-            FengshuiPro.Presentation.ViewModels.ShellViewModel.BuildReportLines(chart.Chart),
+            reading.ReadingText,
+            FengshuiPro.Presentation.ViewModels.ShellViewModel.BuildReportLines(reading.Chart),
             directory,
             format,
             profile));
