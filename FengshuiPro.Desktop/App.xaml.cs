@@ -1204,10 +1204,10 @@ public partial class App : System.Windows.Application
             var hit = named.Count == 1 ? named[0] : null;
             var person = hit is null ? null : new FengshuiPro.Application.Operations.PrepSheetContentBuilder.CustomerLookup(
                 hit.CustomerId, hit.DisplayName, hit.BirthDate, hit.BirthTime, hit.Gender);
-            var last = hit is null ? null : sessions.ExecuteAsync(hit.CustomerId, 1).GetAwaiter().GetResult().FirstOrDefault();
-            var notePreview = hit is null ? null : noteStore.Load(hit.CustomerId).OrderByDescending(n => n.SavedAt).FirstOrDefault();
+            var lastSession = hit is null ? null : sessions.ExecuteAsync(hit.CustomerId, 1).GetAwaiter().GetResult().FirstOrDefault();
+            var lastNote = hit is null ? null : noteStore.Load(hit.CustomerId).OrderByDescending(n => n.SavedAt).FirstOrDefault();
             return FengshuiPro.Application.Operations.PrepSheetContentBuilder.Build(
-                engine, a, person, targetDate, last, notePreview, null, ambiguous);
+                engine, a, person, targetDate, lastSession, lastNote, null, ambiguous);
         }).ToList();
 
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
