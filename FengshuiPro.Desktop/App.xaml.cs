@@ -1414,8 +1414,8 @@ public partial class App : System.Windows.Application
         var fengshuiBatchFailed = new List<object>();
         foreach (var target in selection.Targets)
         {
-            var fDir = Path.Combine(directory, FortuneKit.Pdf.PdfReportComponents.MakeSafeFileName($"{target.DisplayName}_{target.CustomerId}"));
-            Directory.CreateDirectory(fDir);
+            var customerDirectory = Path.Combine(directory, FortuneKit.Pdf.PdfReportComponents.MakeSafeFileName($"{target.DisplayName}_{target.CustomerId}"));
+            Directory.CreateDirectory(customerDirectory);
 
             FengshuiPro.Core.Domain.FengshuiChart chartBatch;
             try
@@ -1439,23 +1439,23 @@ public partial class App : System.Windows.Application
                         case FengshuiPro.Application.Operations.PremiumBatchKind.Techo:
                             {
                                 var rTecho = techoExporter.Export(new FengshuiPro.Application.Operations.FengshuiTechoPdfRequest(
-                                    target.DisplayName, year, chartBatch, fDir, profile));
+                                    target.DisplayName, year, chartBatch, customerDirectory, profile));
                                 fengshuiBatchSucceeded.Add(new { target.CustomerId, target.DisplayName, Kind = "techo", rTecho.OutputPath, rTecho.PageCount });
                                 break;
                             }
                         case FengshuiPro.Application.Operations.PremiumBatchKind.Diff:
                             {
                                 var rDiff = diffExporter.Export(new FengshuiPro.Application.Operations.FengshuiDiffPdfRequest(
-                                    target.DisplayName, chartBatch, targetDate, targetDate, false, fDir, profile));
+                                    target.DisplayName, chartBatch, targetDate, targetDate, false, customerDirectory, profile));
                                 fengshuiBatchSucceeded.Add(new { target.CustomerId, target.DisplayName, Kind = "diff", rDiff.OutputPath, rDiff.PageCount });
                                 break;
                             }
                         case FengshuiPro.Application.Operations.PremiumBatchKind.Monthly:
                             {
-                                var cDeep = FengshuiPro.Text.MonthlyDeepReportContentBuilder.Build(chartBatch, engine, year);
+                                var content = FengshuiPro.Text.MonthlyDeepReportContentBuilder.Build(chartBatch, engine, year);
                                 var rDeep = monthlyExporter.Export(new FengshuiPro.Application.Operations.MonthlyDeepReportPdfRequest(
                                     target.DisplayName, year, chartBatch,
-                                    cDeep.Details, cDeep.GuaNarrative, fDir, profile));
+                                    content.Details, content.GuaNarrative, customerDirectory, profile));
                                 fengshuiBatchSucceeded.Add(new { target.CustomerId, target.DisplayName, Kind = "monthly", rDeep.OutputPath, rDeep.PageCount });
                                 break;
                             }
