@@ -92,7 +92,7 @@ public sealed class LifetimeCurveChart : Control
 
         // Faint vertical bands every other block of nine, drawn first so the grid lines and
         // curve stay in front.
-        for (var block = 0; block < 11; block += 2)
+        for (var block = 0; block < FengshuiLifetimeReport.BlockCount; block += 2)
         {
             var (startAge, endAge) = FengshuiLifetimeReport.BlockAges(block);
             // Only the x of each Plot result is used; the level passed does not matter for the
@@ -100,7 +100,7 @@ public sealed class LifetimeCurveChart : Control
             var (startX, _) = FengshuiLifetimeCurve.Plot(startAge, 5, plotWidth, plotHeight);
             // The band ends at the start of the age after the block's last age, so it covers that
             // final year, and it is capped at age 100 where the axis ends.
-            var (endX, _) = FengshuiLifetimeCurve.Plot(Math.Min(endAge + 1, 100), 5, plotWidth, plotHeight);
+            var (endX, _) = FengshuiLifetimeCurve.Plot(Math.Min(endAge + 1, FengshuiLifetimeCurve.LastAge), 5, plotWidth, plotHeight);
             AddRect(left + startX, top, endX - startX, plotHeight, ChartColors.AccentSoft);
         }
 
@@ -113,7 +113,7 @@ public sealed class LifetimeCurveChart : Control
             AddText(FengshuiLifetimeCurve.LevelLabel(level), 4, top + y - 8, 11, ChartColors.Muted);
         }
         // Ages are a continuous 0–100 axis; tick every 10 so the axis is easy to scan.
-        for (var age = 0; age <= 100; age += 10)
+        for (var age = FengshuiLifetimeCurve.FirstAge; age <= FengshuiLifetimeCurve.LastAge; age += 10)
         {
             var (x, _) = FengshuiLifetimeCurve.Plot(age, 1, plotWidth, plotHeight);
             AddLine(left + x, top + plotHeight, left + x, top + plotHeight + 4, ChartColors.Muted, 1, 1);
