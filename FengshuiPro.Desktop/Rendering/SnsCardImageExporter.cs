@@ -24,7 +24,7 @@ public sealed class SnsCardImageExporter : ISnsCardImageExporter
         // unchanged.
         if (!AppEdition.IsPremium) throw new InvalidOperationException(FengshuiProTools.PremiumOnlyMessage("SNS投稿素材スタジオ"));
         Directory.CreateDirectory(request.OutputDirectory);
-        // Square1080 gives 1080×1080; every other size kind gives 1080×1920.
+        // Square gives 1080×1080; every other size kind gives 1080×1920.
         var (width, height) = SizeOf(request.Size);
         var element = SnsCardElementBuilder.Build(_engine, request.ReferenceChart, request.Template, request.Date, request.ColorTheme, request.Profile, width, height);
         var fileName = SnsCardFileNaming.BuildFileName(request.Template, request.Date, request.Size, request.ColorTheme);
