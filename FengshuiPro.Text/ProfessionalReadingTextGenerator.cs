@@ -317,7 +317,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
     }
 
     /// <summary>null を除いて章を出す。</summary>
-    internal static void AppendDeepSection(StringBuilder sb, string stem, IEnumerable<PremiumReadingEntry?> entries)
+    internal static void AppendDeepSection(StringBuilder sb, string topic, IEnumerable<PremiumReadingEntry?> entries)
     {
         // OfType drops null lookups, so an all-null sequence writes nothing, not even the heading.
         List<PremiumReadingEntry> found = entries.OfType<PremiumReadingEntry>().ToList();
@@ -326,7 +326,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
             return;
         }
 
-        sb.AppendLine($"【{stem}の深読み】");
+        sb.AppendLine($"【{topic}の深読み】");
         foreach (PremiumReadingEntry e in found)
         {
             sb.AppendLine($"■{e.Title}");
