@@ -10,16 +10,12 @@ using FengshuiPro.Core.Domain;
 using FengshuiPro.Core.Services;
 using FortuneKit.Pdf;
 using QuestPDF.Fluent;
+using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-
-using PdfDoc = QuestPDF.Fluent.Document;
-using PdfGfx = QuestPDF.Helpers.Colors;
 
 using System;
 using System.Linq;
 using System.IO;
-using System.Numerics;
-using System.Runtime.InteropServices;
 
 namespace FengshuiPro.Pdf;
 
@@ -54,7 +50,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
         // months, dates and centre stars.
         var calendar = FengshuiCalendarBuilder.BuildYear(chart, _engine, request.FengshuiYear);
 
-        var document = PdfDoc.Create(container =>
+        var document = Document.Create(container =>
         {
             PdfReportComponents.AddClassicCoverPage(
                 container, ctx, request.CustomerName,
@@ -155,7 +151,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
                     {
                         // The label count must stay equal to the five column definitions above.
                         foreach (var h in new[] { "節月", "期間（目安）", "月中宮", "五黄", "整える吉方" })
-                            header.Cell().Background(p.Navy).Padding(3.5f).Text(h).FontColor(PdfGfx.White).SemiBold().FontSize(8.6f);
+                            header.Cell().Background(p.Navy).Padding(3.5f).Text(h).FontColor(Colors.White).SemiBold().FontSize(8.6f);
                     });
                     // Zebra striping: alt is read before it is incremented, so row 0 gives 0 % 2 =
                     // 0 (white), row 1 gives 1 (Washi), row 2 gives white again.
@@ -258,7 +254,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
                     table.Header(header =>
                     {
                         foreach (var h in new[] { "方位", "游星（吉凶）", "月の九星", "判定", "読み" })
-                            header.Cell().Background(p.Navy).Padding(3).Text(h).FontColor(PdfGfx.White).SemiBold().FontSize(8.4f);
+                            header.Cell().Background(p.Navy).Padding(3).Text(h).FontColor(Colors.White).SemiBold().FontSize(8.4f);
                     });
                     var alt = 0;
                     foreach (var r in rows)
