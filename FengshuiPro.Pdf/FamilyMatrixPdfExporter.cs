@@ -53,7 +53,7 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
         ToolsPdfCommon.Validate(request.FamilyName, request.OutputDirectory);
         // Only 3 to 6 members are accepted; for example, 2 or 7 members throw, and the message
         // reports the count actually given.
-        if (request.Members.Count < 3 || request.Members.Count > 6)
+        if (request.Members.Count < FamilyMatrixLimits.MinMembers || request.Members.Count > FamilyMatrixLimits.MaxMembers)
             throw new ArgumentOutOfRangeException(nameof(request), $"家族相性マトリクスは3〜6名に対応しています（{request.Members.Count}名が指定されました）。");
 
         var ctx = ToolsPdfCommon.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);

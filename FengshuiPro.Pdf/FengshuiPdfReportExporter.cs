@@ -652,7 +652,7 @@ public sealed class FengshuiPdfReportExporter : IReadingReportExporter, IReading
         var summaries = lines.Where(l => l.Group == "生涯年齢期").ToList();
         // Blocks run from 1 to 11. Each block's rows come from the group name given by
         // FengshuiLifetimeReport.BlockRowsGroup.
-        for (var block = 1; block <= 11; block++)
+        for (var block = 1; block <= FengshuiLifetimeReport.BlockCount; block++)
         {
             // A block with no rows gives no page, even if a summary line exists for it.
             var rows = lines.Where(l => l.Group == FengshuiLifetimeReport.BlockRowsGroup(block)).ToList();
