@@ -106,7 +106,7 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
     }
 
     /// <summary>
-    /// The inner loop starts at index + 1, so no member is paired with itself and each unordered
+    /// The inner loop starts at i + 1, so no member is paired with itself and each unordered
     /// pair appears once, in the order (0,1), (0,2) … (1,2) …. For example, 3 members give 3 pairs,
     /// 4 give 6 and 6 give 15. The lower-position member's chart is always the first argument to
     /// Analyze.
@@ -114,11 +114,11 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
     private List<MemberPair> BuildPairs(IReadOnlyList<FamilyMatrixMember> members)
     {
         var list = new List<MemberPair>();
-        for (var index = 0; index < members.Count; index++)
+        for (var i = 0; i < members.Count; i++)
         {
-            for (var jndex = index + 1; jndex < members.Count; jndex++)
+            for (var j = i + 1; j < members.Count; j++)
             {
-                list.Add(new MemberPair(index, jndex, members[index], members[jndex], calculationEngine.Analyze(members[index].Chart, members[jndex].Chart)));
+                list.Add(new MemberPair(i, j, members[i], members[j], calculationEngine.Analyze(members[i].Chart, members[j].Chart)));
             }
         }
         return list;
@@ -275,15 +275,15 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
                         foreach (var member in members)
                             header.Cell().Background(p.Navy).Padding(4).AlignCenter().Text(member.DisplayName).FontColor(Colors.White).FontSize(8).SemiBold();
                     });
-                    for (var index = 0; index < members.Count; index++)
+                    for (var i = 0; i < members.Count; i++)
                     {
-                        var background = index % 2 == 1 ? p.Washi : "#FFFFFF";
-                        table.Cell().Background(background).BorderBottom(0.8f).BorderColor(p.Line).Padding(5).Text(members[index].DisplayName).FontSize(9).SemiBold().FontColor(p.Navy);
-                        for (var jndex = 0; jndex < members.Count; jndex++)
+                        var background = i % 2 == 1 ? p.Washi : "#FFFFFF";
+                        table.Cell().Background(background).BorderBottom(0.8f).BorderColor(p.Line).Padding(5).Text(members[i].DisplayName).FontSize(9).SemiBold().FontColor(p.Navy);
+                        for (var j = 0; j < members.Count; j++)
                         {
                             // The diagonal still needs a cell, because skipping it would shift
                             // every later cell in the row left.
-                            if (index == jndex)
+                            if (i == j)
                             {
                                 table.Cell().Background(background).BorderBottom(0.8f).BorderColor(p.Line).Padding(5).AlignCenter().Text("―").FontSize(11).FontColor(p.SubInk);
                                 continue;
@@ -292,7 +292,7 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
                             // (2,0) reuses the pair stored as (0,2). Both mirror cells therefore
                             // show the same grade and the same StarAtoB label. First always finds
                             // a match because BuildPairs covers every i < j.
-                            var pair = pairs.First(pr => (pr.IndexA == index && pr.IndexB == jndex) || (pr.IndexA == jndex && pr.IndexB == index));
+                            var pair = pairs.First(pr => (pr.IndexA == i && pr.IndexB == j) || (pr.IndexA == j && pr.IndexB == i));
                             table.Cell().Background(background).BorderBottom(0.8f).BorderColor(p.Line).Padding(4).AlignCenter().Column(cell =>
                             {
                                 cell.Item().AlignCenter().Text(GradeSymbol(pair.Total)).FontSize(13).Bold().FontColor(p.Navy);
