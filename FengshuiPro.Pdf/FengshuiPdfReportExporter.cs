@@ -169,7 +169,6 @@ public sealed class FengshuiPdfReportExporter : IReadingReportExporter, IReading
         }
 
         cancellationToken.ThrowIfCancellationRequested();
-        var lifetime = IsLifetime(request);
 
         PdfFonts.EnsureRegistered(
             FontName,
