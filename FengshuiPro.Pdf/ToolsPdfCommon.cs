@@ -132,9 +132,9 @@ internal static class ToolsPdfCommon
                                 .FontSize(small).FontColor(p.SubInk);
                             if (reading is not null)
                             {
-                                var star2 = r.AutoItem().Text(reading.Star.Kanji()).FontSize(small)
+                                var readingStar = r.AutoItem().Text(reading.Star.Kanji()).FontSize(small)
                                     .FontColor(auspicious ? p.Navy : p.SubInk);
-                                if (auspicious) star2.SemiBold();
+                                if (auspicious) readingStar.SemiBold();
                             }
                         });
 
