@@ -486,8 +486,8 @@ public sealed class FengshuiPdfReportExporter : IReadingReportExporter, IReading
                             foreach (var r in starRooms)
                             {
                                 // Striping happens only when the context enables premium inner
-                                // pages. It tints the second, fourth and later even-positioned
-                                // rows, counted from zero.
+                                // pages. It tints the rows at odd indexes, counted from zero: the
+                                // second, the fourth and so on.
                                 var bg = ctx.PremiumInnerPages && i % 2 == 1 ? p.Washi : "#FFFFFF";
                                 table.Cell().Background(bg).BorderBottom(1).BorderColor(p.Line).Padding(4)
                                     .Text(r.Value).FontSize(9.5f).SemiBold();

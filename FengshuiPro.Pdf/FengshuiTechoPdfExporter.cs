@@ -163,10 +163,8 @@ public sealed class FengshuiTechoPdfExporter : IFengshuiTechoPdfExporter
                         MonthBoardInfo m = page.Month;
                         // The && short-circuits, so r only advances when PremiumInnerPages is on.
                         // With it off, every row is white. With it on, rows 0, 2, 4 are white and
-                        // rows 1, 3, 5 are Washi; for example, the second row tests 0 before
-                        // incrementing to 1, so it is white, and the third tests 1, so it is
-                        // Washi. Because the increment happens inside the test, the row with r
-                        // equal to 1 is the third row, not the second.
+                        // rows 1, 3, 5 are Washi: r is tested before it is incremented, so the
+                        // first row tests 0 and is white, and the second tests 1 and is Washi.
                         string bg = ctx.PremiumInnerPages && (r++ % 2 == 1) ? p.Washi : "#FFFFFF";
                         table.Cell().Background(bg).BorderBottom(0.7f).BorderColor(p.Line).Padding(3)
                             .Text($"第{m.MonthIndex}節月").FontSize(8.8f);
