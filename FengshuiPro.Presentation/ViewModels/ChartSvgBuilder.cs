@@ -12,7 +12,7 @@ using FengshuiPro.Core.Domain;
 namespace FengshuiPro.Presentation.ViewModels;
 
 /// <summary>
-/// チャートのSVG構文を文字列として生成する。Avalonia非依存のため単体テストできる。
+/// チャートのSVG構文を文字列として生成する。WPF非依存のため単体テストできる。
 /// </summary>
 public static class ChartSvgBuilder
 {
@@ -72,17 +72,16 @@ public static class ChartSvgBuilder
             sb.Append($"<text x='{F(x + 75)}' y='{F(y + 30)}' text-anchor='middle' font-size='20' font-weight='bold' fill='{Ink}'>{Esc(cellData.Direction)}</text>");
             sb.Append($"<text x='{F(x + 75)}' y='{F(y + 64)}' text-anchor='middle' font-size='16' fill='{Ink}'>{Esc(cellData.Star)}-{Esc(cellData.StarName)}</text>");
             sb.Append($"<text x='{F(x + 75)}' y='{F(y + 90)}' text-anchor='middle' font-size='14' fill='{Sub}'>{Esc(cellData.RankLabel)}</text>");
-            // This evaluates to 14, so domain text longer than 14 characters is cut to 14 plus an
+            // Domain text longer than 14 characters is cut to 14 plus an
             // ellipsis to fit the small line near the cell bottom.
-            var trim = (int)Math.Floor(14.2);
-            sb.Append($"<text x='{F(x + 75)}' y='{F(y + cell - 16)}' text-anchor='middle' font-size='{F(10)}' fill='{Sub}'>{Esc(Trunc(cellData.Domain, trim))}</text>");
+            sb.Append($"<text x='{F(x + 75)}' y='{F(y + cell - 16)}' text-anchor='middle' font-size='{F(10)}' fill='{Sub}'>{Esc(Trunc(cellData.Domain, 14))}</text>");
         }
 
         // The centre cell is not in DirectionCells. It is drawn here at 8 + 150 = 158 with a
         // heavier Ink border and holds the gua summary.
         var cx = 158.0;
         var cy = 158.0;
-        sb.Append($"<rect x='{F(cx)}' y='{F(cy)}' width='{F(150)}' height='{F(150)}' fill='#FFFFFF' stroke='{Ink}' stroke-width='1.5'/>");
+        sb.Append($"<rect x='{F(cx)}' y='{F(cy)}' width='{F(cell)}' height='{F(cell)}' fill='#FFFFFF' stroke='{Ink}' stroke-width='1.5'/>");
         var gua = p.Chart.Gua;
         var lines = new[]
         {
@@ -162,8 +161,8 @@ public static class ChartSvgBuilder
     {
         // These equal CurveWidth minus CurveLeft and CurveRight (476) and CurveHeight minus
         // CurveTop and CurveBottom (194).
-        const double plotW = 560 - 66 - 18;
-        const double plotH = 300 - 44 - 62;
+        const double plotW = CurveWidth - CurveLeft - CurveRight;
+        const double plotH = CurveHeight - CurveTop - CurveBottom;
         var sb = new System.Text.StringBuilder();
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {F(CurveWidth)} {F(CurveHeight)}' font-family='sans-serif'>");
         sb.Append($"<rect x='0' y='0' width='{F(CurveWidth)}' height='{F(CurveHeight)}' fill='#FFFFFF'/>");
