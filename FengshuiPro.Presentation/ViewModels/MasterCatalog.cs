@@ -40,7 +40,7 @@ public static class MasterCatalog
             rows.Add(new MasterRow("本命卦8卦", $"{no} {name}（{reading}）", $"伏位={direction}・五行{element}", group));
         }
         // 八游星 8星
-        foreach (var (name, reading, result, star, nature) in new[]
+        foreach (var (name, rank, starName, element, themes) in new[]
         {
             ("生気", "最大吉", "貪狼", "木", "発展・活力・財運・事業"),
             ("天医", "大吉", "巨門", "土", "健康・無病・学業・財産"),
@@ -52,10 +52,10 @@ public static class MasterCatalog
             ("絶命", "最大凶", "破軍", "金", "厄災・破財・健康悪化"),
         })
         {
-            // By position, reading carries the rank, result the star name and star the element. So
+            // For example,
             // (生気, 最大吉, 貪狼, 木, …) yields "生気（最大吉）" and "貪狼・五行木", with the themes as the last
             // field.
-            rows.Add(new MasterRow("八游星", $"{name}（{reading}）", $"{result}・五行{star}", nature));
+            rows.Add(new MasterRow("八游星", $"{name}（{rank}）", $"{starName}・五行{element}", themes));
         }
         // 東四命・西四命
         rows.Add(new MasterRow("東西四命", "東四命", "坎・震・巽・離", "吉方=北/東/東南/南"));
