@@ -753,7 +753,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
         // The row whose Year equals the current calendar year gets the final flag, which marks it
         // as this year.
-        var today = DateTime.Now.Year;
+        var thisYear = DateTime.Now.Year;
         foreach (var annual in _lastChart.Annuals)
         {
             AnnualFortunes.Add(new AnnualFortuneRow(
@@ -764,7 +764,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 annual.HighlightDirection.Kanji(),
                 annual.HighlightStar.Kanji(),
                 annual.Note,
-                annual.Year == today));
+                annual.Year == thisYear));
         }
 
         // Monthly rows are rebuilt last so they follow the new chart and the FortuneYear that is
@@ -783,7 +783,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
         // A month is flagged as current only when the selected year is this year and the month
         // numbers match, so browsing another year flags nothing.
-        var today = DateTime.Now.Year;
+        var thisYear = DateTime.Now.Year;
         var thisMonth = DateTime.Now.Month;
         // The engine computes monthly fortunes on demand for the selected year; they are not
         // stored in the chart.
@@ -794,7 +794,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 monthly.CenterStar.ToString(),
                 monthly.CautionDirection.Kanji(),
                 monthly.Note,
-                FortuneYear == today && monthly.Month == thisMonth));
+                FortuneYear == thisYear && monthly.Month == thisMonth));
         }
     }
 
