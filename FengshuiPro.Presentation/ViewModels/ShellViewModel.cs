@@ -1506,7 +1506,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             GenderLabel(gender),
             "未実行");
 
-        var savedToDb = false;
+        var saveFailed = false;
         try
         {
             var saved = _createCustomer.ExecuteAsync(new CreateCustomerRequest(request.DisplayName, "", request.BirthDate, request.BirthTime, gender, "", ""))
@@ -1516,7 +1516,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         catch (Exception ex)
         {
             // DBに保存できない場合は一覧だけ登録する（エラーで止めない）
-            savedToDb = true;
+            saveFailed = true;
             // On failure the customer still appears in the list with the provisional id, and this
             // message is shown instead of the success text below.
             StatusMessage = $"DB保存に失敗したため一覧のみへ追加しました: {ex.Message}";
@@ -1527,7 +1527,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         Customers.Insert(0, item);
         GroupMembers.Insert(0, new SelectableMember(item));
         SelectedCustomer = item;
-        if (!savedToDb)
+        if (!saveFailed)
         {
             StatusMessage = $"顧客「{request.DisplayName}」を登録しました。";
         }
