@@ -249,9 +249,9 @@ public static class MailDraftBuilder
             // This ignores the upper bound, so with a zero target the result is the single
             // shortest section, even though it exceeds upperBound; on ties MinBy keeps the
             // earliest index.
-            var firstFit = Enumerable.Range(0, sections.Count)
+            var shortest = Enumerable.Range(0, sections.Count)
                 .MinBy(i => SectionLength(sections[i]));
-            usedIndex.Add(firstFit);
+            usedIndex.Add(shortest);
         }
 
         // Filtering by index restores document order, so priority only decides which sections are
