@@ -239,7 +239,7 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
             return;
         }
 
-        // In the shown code the store is read only in the constructor, while ExportPdf uses the
+        // The store is read only in the constructor, while ExportPdf uses the
         // edited fields directly.
         _templateStore.Save(new MailTemplateSet(GreetingTemplate, ClosingTemplate, DisclaimerTemplate));
         TemplateStatus = "定型文テンプレートを保存しました。次回以降のドラフト生成から使えます。";
