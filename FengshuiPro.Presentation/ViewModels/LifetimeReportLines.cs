@@ -61,10 +61,10 @@ public static class FengshuiLifetimeReportLines
         for (var start = 1864 + (Math.Max(birthYear - 1864, 0) / 20) * 20; start <= birthYear + 100; start += 20)
         {
             var period = (start - 1864) / 20 % 9 + 1;
-            var home = NineStarBoards.For(period).FiveYellowDirection is { } fy ? chart.BaZhai.Of(fy) : null;
+            var fiveYellow = NineStarBoards.For(period).FiveYellowDirection is { } fy ? chart.BaZhai.Of(fy) : null;
             lines.Add(new(FengshuiLifetimeReport.GroupSanyuan, $"{period}運（{start}〜{start + 19}年）", $"{period}・{NineStarBoards.ShortName(period)}",
                 $"{Math.Max(start - birthYear, 0)}〜{Math.Min(start + 19 - birthYear, 100)}歳に重なる" +
-                (home is null ? "" : $"／この運の五黄は{home.Direction.Kanji()}（本命卦では{home.Star.Kanji()}）")));
+                (fiveYellow is null ? "" : $"／この運の五黄は{fiveYellow.Direction.Kanji()}（本命卦では{fiveYellow.Star.Kanji()}）")));
             if (SanyuanPeriodLibrary.Find(period) is { } e)
                 lines.Add(new(FengshuiLifetimeReport.GroupDeepPeriod, $"{period}運", $"{period}・{NineStarBoards.ShortName(period)}", e.Body));
         }
