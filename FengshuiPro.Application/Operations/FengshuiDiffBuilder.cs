@@ -122,7 +122,7 @@ public static class FengshuiDiffBuilder
         if (period != prevPeriod)
         {
             // 運の境は設定により1月1日または立春。
-            var convergence = chart.Profile.PeriodBoundary == PeriodBoundaryMode.CalendarYear
+            var convergence = chart.Profile.PeriodBoundary == PeriodBoundaryMode.Gregorian
                 ? new DateOnly(year, 1, 1)
                 : start;
             string yhBody = $"{period}運（中宮{period}・{NineStarBoards.ShortName(period)}）に入ります。"
@@ -148,7 +148,7 @@ public static class FengshuiDiffBuilder
                     ? $"登録した家の入居の運（{xk.Period}運）と同じ運です。"
                     : $"登録した家の入居の運は{xk.Period}運で、{period}運とは異なります。";
             }
-            // The event is dated at the boundary chosen above, so in CalendarYear mode it can come
+            // The event is dated at the boundary chosen above, so in Gregorian mode it can come
             // before the yearly event of the same year.
             yield return new FengshuiChangeEvent(convergence, CategoryPeriod, $"{period}運に入る", yhBody);
         }

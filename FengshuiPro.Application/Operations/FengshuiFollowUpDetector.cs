@@ -27,7 +27,7 @@ public static class FengshuiFollowUpDetector
 {
     /// <summary>既定の算出プロファイル（指定が無いときに使う）。</summary>
     public static readonly CalculationProfile DefaultProfile = new("FENGSHUI_STANDARD", "標準（八宅・立春境界）",
-        YearBoundaryMode.Lichun, GenderRule.FromEnum, XuankongPlateMode.Ruling, PeriodBoundaryMode.PeriodStart);
+        YearBoundaryMode.Lichun, GenderRule.ByGender, XuankongPlateMode.XiaGua, PeriodBoundaryMode.Lichun);
 
     /// <summary>1顧客ぶんの近い切替え（今日から1〜3か月以内）。流年・玄空元運・誕生日。</summary>
     public static IReadOnlyList<FollowUpEvent> Detect(

@@ -26,10 +26,10 @@ public static class RuleSetComparisonBuilder
     {
         // Each axis is a two-way choice, so any value other than the one tested here falls to the
         // second label.
-        string year = p.YearBoundary == YearBoundaryMode.SetsuBun ? "本命卦の年境界＝立春（約2月4日）" : "本命卦の年境界＝旧正月（春節）";
-        string gender = p.GenderRule == GenderRule.SeparateByGender ? "男女別の公式" : "男公式を両性に適用";
-        string xk = p.XuankongPlate == XuankongPlateMode.UpperPlate ? "玄空飛星＝下卦盤" : "玄空飛星＝替卦を選ぶ設定（本ソフトは下卦盤で作盤）";
-        string per = p.PeriodBoundary == PeriodBoundaryMode.SetsuBun ? "運の境界＝立春" : "運の境界＝1月1日";
+        string year = p.YearBoundary == YearBoundaryMode.Lichun ? "本命卦の年境界＝立春（約2月4日）" : "本命卦の年境界＝旧正月（春節）";
+        string gender = p.GenderRule == GenderRule.ByGender ? "男女別の公式" : "男公式を両性に適用";
+        string xk = p.XuankongPlate == XuankongPlateMode.XiaGua ? "玄空飛星＝下卦盤" : "玄空飛星＝替卦を選ぶ設定（本ソフトは下卦盤で作盤）";
+        string per = p.PeriodBoundary == PeriodBoundaryMode.Lichun ? "運の境界＝立春" : "運の境界＝1月1日";
         return $"{year}／{gender}／{xk}／{per}";
     }
 

@@ -21,20 +21,20 @@ public static class RuleSetAxisLabels
 
     public static readonly (string Label, GenderRule Value)[] GenderRule =
     [
-        ("男女別公式（標準・支配的）", FengshuiPro.Core.Domain.GenderRule.GenderDifferentiated),
+        ("男女別公式（標準・支配的）", FengshuiPro.Core.Domain.GenderRule.ByGender),
         ("男公式を両性に適用（少数派）", FengshuiPro.Core.Domain.GenderRule.MaleFormulaForBoth),
     ];
 
     public static readonly (string Label, XuankongPlateMode Value)[] XuankongPlate =
     [
-        ("下卦盤（標準）", XuankongPlateMode.ShiaGuaPlate),
-        ("替卦（兼向）重視（将来拡張・注記のみ）", XuankongPlateMode.TiGuaPlate),
+        ("下卦盤（標準）", XuankongPlateMode.XiaGua),
+        ("替卦（兼向）重視（将来拡張・注記のみ）", XuankongPlateMode.TiGua),
     ];
 
     public static readonly (string Label, PeriodBoundaryMode Value)[] PeriodBoundary =
     [
         ("立春で運（三元九運）を切替（標準）", PeriodBoundaryMode.Lichun),
-        ("1月1日（暦年）で運を切替（簡便法）", PeriodBoundaryMode.CalendarYear),
+        ("1月1日（暦年）で運を切替（簡便法）", PeriodBoundaryMode.Gregorian),
     ];
 
     public static IReadOnlyList<string> Labels<T>((string Label, T Value)[] axis) =>

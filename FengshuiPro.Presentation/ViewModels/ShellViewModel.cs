@@ -977,21 +977,21 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// <summary>既定（立春・標準性別・玄空＝運盤重視・運＝節入り）から外れている条件。</summary>
     private static string DiffMemo(CalculationProfile p)
     {
-        // The year boundary is always listed, and any value other than LiChun is labelled as lunar
-        // New Year. Other axes appear only when they leave the default. LiChun with all defaults
-        // yields one part plus the standard-conditions label; lunar New Year with FacingDominant
+        // The year boundary is always listed, and any value other than Lichun is labelled as lunar
+        // New Year. Other axes appear only when they leave the default. Lichun with all defaults
+        // yields one part plus the standard-conditions label; lunar New Year with TiGua
         // yields two parts joined by a middle dot.
         var parts = new List<string>();
-        parts.Add(p.YearBoundary == YearBoundaryMode.LiChun ? "立春境界" : "旧正月境界");
-        if (p.GenderRule == GenderRule.MaleAllForward)
+        parts.Add(p.YearBoundary == YearBoundaryMode.Lichun ? "立春境界" : "旧正月境界");
+        if (p.GenderRule == GenderRule.MaleFormulaForBoth)
         {
             parts.Add("男公式統一（少数派）");
         }
-        if (p.XuankongPlate == XuankongPlateMode.FacingDominant)
+        if (p.XuankongPlate == XuankongPlateMode.TiGua)
         {
             parts.Add("玄空＝替卦重視");
         }
-        if (p.PeriodBoundary == PeriodBoundaryMode.SolarYear)
+        if (p.PeriodBoundary == PeriodBoundaryMode.Gregorian)
         {
             parts.Add("運境界＝暦年");
         }
@@ -1921,7 +1921,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // standard profile, and shows each axis as its label.
         var profile = _userRuleSetStore.Load()
             ?? _ruleSetCatalog.GetAll().FirstOrDefault()?.Profile
-            ?? new CalculationProfile("FENGSHUI_STANDARD", "標準", YearBoundaryMode.LiChun, GenderRule.PhysiognomyNoAdjust, XuankongPlateMode.PeriodDominant, PeriodBoundaryMode.SolarTerm);
+            ?? new CalculationProfile("FENGSHUI_STANDARD", "標準", YearBoundaryMode.Lichun, GenderRule.ByGender, XuankongPlateMode.XiaGua, PeriodBoundaryMode.Lichun);
         UserYearBoundary = RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.YearBoundary, profile.YearBoundary);
         UserGenderRule = RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.GenderRule, profile.GenderRule);
         UserXuankongPlate = RuleSetAxisLabels.LabelOf(RuleSetAxisLabels.XuankongPlate, profile.XuankongPlate);
