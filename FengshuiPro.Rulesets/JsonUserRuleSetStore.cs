@@ -44,7 +44,7 @@ public sealed class JsonUserRuleSetStore : IUserRuleSetStore
         File.WriteAllText(_path, JsonSerializer.Serialize(normalized, Options));
     }
 
-    // Enum は列挙名文字列（"BelowMountainTibeStandingMixed"等）で可読に出力する。
+    // Enum は列挙名文字列（"TiGua"等）で可読に出力する。
     private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
     {
         WriteIndented = true,
