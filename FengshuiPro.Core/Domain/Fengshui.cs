@@ -12,33 +12,10 @@ public enum Direction8 { North, Northeast, East, Southeast, South, Southwest, We
 /// </summary>
 public enum EightStar { ShengQi, TianYi, YanNian, FuWei, HuoHai, LiuSha, WuGui, JueMing }
 public enum LifeGroup { East, West }
-/// <summary>
-/// Each axis has two values; the files name them under several names, kept here as aliases.
-/// </summary>
-public enum GenderRule
-{
-    ByGender, MaleFormulaForBoth,
-    MaleTenMinusXFemaleFivePlusX = ByGender, GenderDifferentiated = ByGender, SeparateByGender = ByGender,
-    FromEnum = ByGender, PhysiognomyNoAdjust = ByGender,
-    MaleRuleBoth = MaleFormulaForBoth, MaleAllForward = MaleFormulaForBoth,
-}
-public enum YearBoundaryMode
-{
-    Lichun, LunarNewYear,
-    LichunSolarYear = Lichun, LiChun = Lichun, SetsuBun = Lichun, ChineseNewYear = LunarNewYear,
-}
-public enum PeriodBoundaryMode
-{
-    Lichun, Gregorian,
-    LichunSolarTerm = Lichun, SetsuBun = Lichun, SolarTerm = Lichun, PeriodStart = Lichun,
-    CalendarYear = Gregorian, GregorianNewYear = Gregorian, SolarYear = Gregorian,
-}
-public enum XuankongPlateMode
-{
-    XiaGua, TiGua,
-    BelowMountainTibetan = XiaGua, ShiaGuaPlate = XiaGua, UpperPlate = XiaGua, Ruling = XiaGua, PeriodDominant = XiaGua,
-    BelowMountainTibeStandingMixed = TiGua, TiGuaPlate = TiGua, FacingDominant = TiGua,
-}
+public enum GenderRule { ByGender, MaleFormulaForBoth }
+public enum YearBoundaryMode { Lichun, LunarNewYear }
+public enum PeriodBoundaryMode { Lichun, Gregorian }
+public enum XuankongPlateMode { XiaGua, TiGua }
 
 /// <summary>
 /// Ordinals 0 to 11 index BranchNames.
