@@ -64,12 +64,12 @@ internal static class FengshuiCompatibilityAnalyzer
         // The love row adds 10 for a YanNian star from A to B, 4 for any other auspicious pairing
         // and subtracts 3 otherwise. IsAuspicious needs both directions to be auspicious, so a
         // YanNian A→B that is inauspicious B→A still gets the 10.
-        var d1 = pei.StarAtoB == EightStar.YanNian;
+        var yanNianAtoB = pei.StarAtoB == EightStar.YanNian;
         rows.Add(new CompatibilityScoreRow(
             "恋愛・結婚",
-            Math.Clamp(score + (d1 ? 10 : pei.IsAuspicious ? 4 : -3), 5, 99),
-            Grade(score + (d1 ? 10 : pei.IsAuspicious ? 4 : -3)),
-            d1 ? "延年の和合配合" : pei.IsAuspicious ? $"{pei.StarAtoB.Kanji()}配で穏やかに支え合う" : "丁寧な歩み寄りで深まる"));
+            Math.Clamp(score + (yanNianAtoB ? 10 : pei.IsAuspicious ? 4 : -3), 5, 99),
+            Grade(score + (yanNianAtoB ? 10 : pei.IsAuspicious ? 4 : -3)),
+            yanNianAtoB ? "延年の和合配合" : pei.IsAuspicious ? $"{pei.StarAtoB.Kanji()}配で穏やかに支え合う" : "丁寧な歩み寄りで深まる"));
         rows.Add(new CompatibilityScoreRow(
             "協力・仕事",
             Math.Clamp(score + elementBonus, 5, 99),
