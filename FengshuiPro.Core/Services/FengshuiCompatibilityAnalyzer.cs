@@ -113,12 +113,12 @@ internal static class FengshuiCompatibilityAnalyzer
     /// </summary>
     internal static PeiGuaMatch PeiGua(Trigram a, Trigram b)
     {
-        var aSeesB = ConfigurationStar(a, b);
-        var bSeesA = ConfigurationStar(b, a);
+        var aSeesB = PairingStar(a, b);
+        var bSeesA = PairingStar(b, a);
         return new PeiGuaMatch(aSeesB, bSeesA, aSeesB.IsAuspicious() && bSeesA.IsAuspicious());
     }
 
-    private static EightStar ConfigurationStar(Trigram from, Trigram to)
+    private static EightStar PairingStar(Trigram from, Trigram to)
         => FengshuiStarTables.BaZhaiDirections(from).First(d => d.Direction == to.HomeDirection()).Star;
 
     /// <summary>
