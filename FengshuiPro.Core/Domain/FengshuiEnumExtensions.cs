@@ -123,7 +123,7 @@ public static class FengshuiEnumExtensions
     /// 3, so JueMing (7) is not auspicious. Reordering the enum changes the result. The rule agrees
     /// with Rank, where the first four stars carry the luck ranks.
     /// </summary>
-    public static bool IsAuspicious(this EightStar s) => (int)s <= 3;
+    public static bool IsAuspicious(this EightStar s) => s <= EightStar.FuWei;
 
     /// <summary>
     /// Maps the stars one-to-one, in declaration order, onto FortuneRank from best to worst, so
