@@ -152,7 +152,7 @@ internal static class FengshuiStarTables
     public static int AnnualCenterStar(int year) => Wrap9(3 - (year - 2024));
 
     /// <summary>年の地支（1984年＝子）。</summary>
-    public static EarthBranch YearBranch(int year) => FengshuiCodes.BranchAt(((year - 4) % 12));
+    public static EarthBranch YearBranch(int year) => FengshuiCodes.BranchAt((year - 4) % 12);
 
     /// <summary>地支が属する八方位。</summary>
     public static Direction8 BranchDirection(EarthBranch b) => b switch
