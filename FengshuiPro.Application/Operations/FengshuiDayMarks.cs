@@ -27,21 +27,21 @@ public static class FengshuiDayMarks
         int worstIdx = (int)DirectionToBranch(chart.BaZhai.Worst.Direction);
         // DayNumber counts days from 0001-01-01 (a 卯 day, index 3) and is never negative, so the
         // remainder is always 0–11. For example, DayNumber 739000 gives 7.
-        int sexagenary = (date.DayNumber + 3) % 12;
+        int dayBranch = (date.DayNumber + 3) % 12;
 
         string mark;
         string note;
         // If best and worst map to the same branch, the day still gets ◎. A worst-direction day is
         // marked △ before the triad check can apply.
-        if (sexagenary == bestIdx)
+        if (dayBranch == bestIdx)
         {
             mark = "◎"; note = "生気方位と同じ十二支の日（始動・発展に良い）";
         }
-        else if (sexagenary == worstIdx)
+        else if (dayBranch == worstIdx)
         {
             mark = "△"; note = "絶命方位の十二支（無理を避ける）";
         }
-        else if (IsTriadic(sexagenary, bestIdx))
+        else if (IsTriadic(dayBranch, bestIdx))
         {
             mark = "○"; note = "生気方位と三合の十二支（協力・前進に良い）";
         }
@@ -51,7 +51,7 @@ public static class FengshuiDayMarks
         }
         // The name is looked up with the same 0–11 index, so BranchNames needs at least twelve
         // entries.
-        return new DayMark(mark, note, FengshuiCodes.BranchNames[sexagenary]);
+        return new DayMark(mark, note, FengshuiCodes.BranchNames[dayBranch]);
     }
 
     /// <summary>
