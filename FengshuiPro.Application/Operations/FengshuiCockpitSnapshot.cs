@@ -18,7 +18,7 @@ public sealed record FengshuiCockpitSnapshot(
     AnnualBoardInfo Annual,
     MonthBoardInfo Month,
     int Period,
-    FengshuiPro.Application.Operations.FengshuiDayMarks.DayMark Today);
+    FengshuiDayMarks.DayMark Today);
 
 public static class FengshuiCockpitSnapshotBuilder
 {
@@ -26,9 +26,9 @@ public static class FengshuiCockpitSnapshotBuilder
     {
         var (year, month) = FengshuiSetsuCalendar.Of(asOf);
         var annual = FengshuiCalendarBuilder.BuildAnnual(chart, engine, year);
-        var milestone = FengshuiCalendarBuilder.BuildMonth(chart, engine, year, month);
+        var monthBoard = FengshuiCalendarBuilder.BuildMonth(chart, engine, year, month);
         var period = engine.PeriodForYear(year);
-        return new FengshuiCockpitSnapshot(asOf, year, month, annual, milestone, period,
+        return new FengshuiCockpitSnapshot(asOf, year, month, annual, monthBoard, period,
             FengshuiDayMarks.Evaluate(chart, asOf));
     }
 }
