@@ -27,9 +27,9 @@ public static class FengshuiSnsContentBuilder
         FengshuiChart chart, IFengshuiCalculationEngine engine, DateOnly date)
     {
         var dayMark = FengshuiDayMarks.Evaluate(chart, date);
-        var (yearKan, monthKan) = FengshuiSetsuCalendar.Of(date);
-        var annual = FengshuiCalendarBuilder.BuildAnnual(chart, engine, yearKan);
-        var month = FengshuiCalendarBuilder.BuildMonth(chart, engine, yearKan, monthKan);
+        var (fengshuiYear, monthIndex) = FengshuiSetsuCalendar.Of(date);
+        var annual = FengshuiCalendarBuilder.BuildAnnual(chart, engine, fengshuiYear);
+        var month = FengshuiCalendarBuilder.BuildMonth(chart, engine, fengshuiYear, monthIndex);
         // Drops any lucky direction equal to the year's GrandDuke or YearBreaker or to the month's
         // FiveYellow; if one of four matches, three lines remain, and the list can end up empty.
         var lines = chart.BaZhai.FourAuspicious
@@ -72,8 +72,8 @@ public static class FengshuiSnsContentBuilder
     public static SnsMonthlyFlowCard BuildMonthlyFlow(
         FengshuiChart chart, IFengshuiCalculationEngine engine, DateOnly date)
     {
-        var (yearKan, monthKan) = FengshuiSetsuCalendar.Of(date);
-        var month = FengshuiCalendarBuilder.BuildMonth(chart, engine, yearKan, monthKan);
+        var (fengshuiYear, monthIndex) = FengshuiSetsuCalendar.Of(date);
+        var month = FengshuiCalendarBuilder.BuildMonth(chart, engine, fengshuiYear, monthIndex);
         // Row-major 3×3 grid in which null is the center cell, labelled 中宮.
         var order = new Direction8?[]
         {
