@@ -17,7 +17,7 @@ public sealed record FengshuiYearCalendar(
     AnnualBoardInfo Annual,
     IReadOnlyList<MonthBoardInfo> Months);
 
-/// <summary>Assembles the printable fengshu-annual (年盤) / fengshu-monthly (月略宣) boards out of the engine's rows.</summary>
+/// <summary>Assembles the printable annual (年盤) / monthly (月盤) boards out of the engine's rows.</summary>
 public static class FengshuiCalendarBuilder
 {
     public static AnnualBoardInfo BuildAnnual(FengshuiChart chart, IFengshuiCalculationEngine engine, int fengshuiYear)
@@ -26,13 +26,13 @@ public static class FengshuiCalendarBuilder
         var row = engine.BuildAnnualRange(chart, fengshuiYear, 1)[0];
         var board = NineStarBoards.For(row.CenterStar);
         var fiveYellow = board.FiveYellowDirection;
-        // avoid holds the auspicious readings that remain after the grand duke, year breaker and
+        // usable holds the auspicious readings that remain after the grand duke, year breaker and
         // five-yellow directions are removed.
-        var avoid = UsableAuspicious(chart, [row.GrandDukeDirection, row.YearBreakerDirection, fiveYellow]);
+        var usable = UsableAuspicious(chart, [row.GrandDukeDirection, row.YearBreakerDirection, fiveYellow]);
         return new AnnualBoardInfo(fengshuiYear, row.CenterStar, board, row.GrandDukeDirection, row.YearBreakerDirection,
             GrandDukeStar: chart.BaZhai.Of(row.GrandDukeDirection).Star, YearBreakerStar: chart.BaZhai.Of(row.YearBreakerDirection).Star,
             HighlightDirection: row.HighlightDirection, HighlightStar: row.HighlightStar,
-            FiveYellowLabel: board.FiveYellowLabel, FiveYellow: fiveYellow, UsableAuspicious: avoid);
+            FiveYellowLabel: board.FiveYellowLabel, FiveYellow: fiveYellow, UsableAuspicious: usable);
     }
 
     public static MonthBoardInfo BuildMonth(FengshuiChart chart, IFengshuiCalculationEngine engine, int fengshuiYear, int monthIndex)
@@ -58,7 +58,7 @@ public static class FengshuiCalendarBuilder
         return new FengshuiYearCalendar(fengshuiYear, BuildAnnual(chart, engine, fengshuiYear), months);
     }
 
-    /// <summary>年盤・月略宣の吉方カードは、太歳・歳破・五黄と重なる方位を避けて表示する。
+    /// <summary>年盤・月盤の吉方カードは、太歳・歳破・五黄と重なる方位を避けて表示する。
     /// 八宅吉方の中に「吉」と書いているのに別カードで「凶神」になる矛盾を避ける（level は上書きしない）。</summary>
     public static IReadOnlyList<DirectionReading> UsableAuspicious(FengshuiChart chart, IEnumerable<Direction8?> avoid)
     {
