@@ -56,7 +56,7 @@ public static partial class FengshuiTakujitsuPurposes
     }
 }
 
-/// <summary>択日上欄（目的別）の1日。月略宣のカード文言を流用し、新しい星数値は作らない。</summary>
+/// <summary>択日上欄（目的別）の1日。月盤のカード文言を流用し、新しい星数値は作らない。</summary>
 public sealed record TakujitsuDay(
     DateOnly Date,
     string Weekday,

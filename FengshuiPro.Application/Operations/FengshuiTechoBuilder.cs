@@ -9,7 +9,7 @@ using FengshuiPro.Core.Services;
 namespace FengshuiPro.Application.Operations;
 
 /// <summary>
-/// Builds the data for the 鉄方暦 (tetsubo-goyomi) pages: the annual board of the
+/// Builds the data for the 手帳 (techo) pages: the annual board of the
 /// fengshui year, and for each of its twelve months the month board plus the
 /// 月別おすすめ日取り — every day of the month marked ◎ or ○.
 /// Every figure here comes from the same board methods as the year / month / day boards.

@@ -6,7 +6,7 @@ using FengshuiPro.Core.Domain;
 namespace FengshuiPro.Application.Operations;
 
 /// <summary>
-/// The view-model of the 鉄方暦 pages: the annual board of the fengshui year and,
+/// The view-model of the 手帳 (techo) pages: the annual board of the fengshui year and,
 /// per month, the month board with its good days (日取り).
 /// </summary>
 public sealed record TechoData(
