@@ -122,10 +122,10 @@ public static class FengshuiDiffBuilder
         if (period != prevPeriod)
         {
             // 運の境は設定により1月1日または立春。
-            var convergence = chart.Profile.PeriodBoundary == PeriodBoundaryMode.Gregorian
+            var periodStart = chart.Profile.PeriodBoundary == PeriodBoundaryMode.Gregorian
                 ? new DateOnly(year, 1, 1)
                 : start;
-            string yhBody = $"{period}運（中宮{period}・{NineStarBoards.ShortName(period)}）に入ります。"
+            string periodBody = $"{period}運（中宮{period}・{NineStarBoards.ShortName(period)}）に入ります。"
                           + "三元九運は20年ごとに切り替わります。";
             // 運星の定位方位が本命卦でどの星に当たるか。
             var trigram = NineStarBoards.TrigramOfStar(period);
@@ -135,22 +135,22 @@ public static class FengshuiDiffBuilder
             {
                 var home = t.HomeDirection();
                 var reading = chart.BaZhai.Of(home);
-                yhBody += $"本命卦の{home.Kanji()}は{reading.Star.Kanji()}"
+                periodBody += $"本命卦の{home.Kanji()}は{reading.Star.Kanji()}"
                     + $"（{reading.Star.RankLabel()}）です。";
             }
             else
             {
-                yhBody += "五運は中宮の五黄が運星のため、定位方位による游星の対応はありません。";
+                periodBody += "五運は中宮の五黄が運星のため、定位方位による游星の対応はありません。";
             }
             if (xk is not null)
             {
-                yhBody += xk.Period == period
+                periodBody += xk.Period == period
                     ? $"登録した家の入居の運（{xk.Period}運）と同じ運です。"
                     : $"登録した家の入居の運は{xk.Period}運で、{period}運とは異なります。";
             }
             // The event is dated at the boundary chosen above, so in Gregorian mode it can come
             // before the yearly event of the same year.
-            yield return new FengshuiChangeEvent(convergence, CategoryPeriod, $"{period}運に入る", yhBody);
+            yield return new FengshuiChangeEvent(periodStart, CategoryPeriod, $"{period}運に入る", periodBody);
         }
     }
 }
