@@ -72,8 +72,8 @@ public static class FengshuiLifetimeCurve
     /// <summary>10年区切り（0-9/10-19/.../100）の平均を算出。</summary>
     public static IReadOnlyList<LifetimeCurveBlock> BlockAverages(IReadOnlyList<LifetimeCurvePoint> points)
     {
-        var result = new List<LifetimeCurveBlock>(11);
-        for (var b = 0; b < 11; b++)
+        var result = new List<LifetimeCurveBlock>(FengshuiLifetimeReport.BlockCount);
+        for (var b = 0; b < FengshuiLifetimeReport.BlockCount; b++)
         {
             var (s, e) = FengshuiLifetimeReport.BlockAges(b);
             // A block with no matching points averages to 0, which is below MinLevel.

@@ -47,6 +47,6 @@ public static class FengshuiLifetimeReport
     /// </summary>
     public static (int Start, int End) BlockAges(int blockIndex)
     {
-        return (blockIndex * 9, blockIndex == BlockCount - 1 ? 100 : blockIndex * 9 + 8);
+        return (blockIndex * 9, blockIndex == BlockCount - 1 ? FengshuiLifetimeCurve.LastAge : blockIndex * 9 + 8);
     }
 }
