@@ -46,7 +46,7 @@ public static class RuleSetComparisonBuilder
         if (p.PeriodBoundary != baseline.PeriodBoundary) parts.Add("運の境界が異なる");
 
         // Only the kua number is compared here; the Ba Zhai directions are not checked.
-        bool chartDiff = !(chart.Gua.KuaNumber == baselineChart.Gua.KuaNumber);
+        bool chartDiff = chart.Gua.KuaNumber != baselineChart.Gua.KuaNumber;
         if (chartDiff) parts.Add($"本命卦が{baselineChart.Gua.KuaNumber}→{chart.Gua.KuaNumber}に変わる");
 
         if (parts.Count == 0) return "基準と同じ計算条件・同じ結果";
@@ -68,8 +68,7 @@ public static class RuleSetComparisonBuilder
         {
             try
             {
-                var c = computeChart(d.RuleSetId);
-                rows.Add((d, c));
+                rows.Add((d, computeChart(d.RuleSetId)));
             }
             catch
             {
