@@ -39,7 +39,7 @@ public sealed class JsonCockpitNoteStore : ICockpitNoteStore
     /// <summary>
     /// Web defaults give camelCase property names and case-insensitive matching on read.
     /// </summary>
-    private static readonly System.Text.Json.JsonSerializerOptions Options = new(System.Text.Json.JsonSerializerDefaults.Web)
+    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
     {
         WriteIndented = true
     };
