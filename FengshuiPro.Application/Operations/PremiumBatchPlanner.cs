@@ -18,7 +18,7 @@ public static class PremiumBatchPlanner
         IEnumerable<(string Id, string Name, DateOnly BirthDate, TimeOnly? BirthTime, Gender Gender)> customers,
         IReadOnlyCollection<string>? selectedCustomerIds = null)
     {
-        var idWhiteList = selectedCustomerIds switch
+        var candidates = selectedCustomerIds switch
         {
             { Count: > 0 } ids => customers.Where(c => ids.Contains(c.Id)),
             _ => customers
@@ -26,7 +26,7 @@ public static class PremiumBatchPlanner
 
         var targets = new List<PremiumBatchTarget>();
         var skipped = new List<string>();
-        foreach (var customer in idWhiteList)
+        foreach (var customer in candidates)
         {
             if (customer.BirthDate == default)
             {

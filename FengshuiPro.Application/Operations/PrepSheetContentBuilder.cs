@@ -76,7 +76,7 @@ public static class PrepSheetContentBuilder
             .Take(3)
             .ToList();
 
-        var lastThemes = lastSession is not null ? $"{lastSession.CreatedAt.ToLocalTime():yyyy/MM/dd} {lastSession.Theme}" : null;
+        var lastReadingSummary = lastSession is not null ? $"{lastSession.CreatedAt.ToLocalTime():yyyy/MM/dd} {lastSession.Theme}" : null;
         var lastNoteSummary = lastNote is null ? null : Truncate(lastNote.Text, 220);
 
         return new PrepSheetAppointmentInput(
@@ -87,7 +87,7 @@ public static class PrepSheetContentBuilder
             appointment.Memo,
             chart,
             snapshot,
-            lastThemes,
+            lastReadingSummary,
             lastNoteSummary,
             changes);
     }
