@@ -24,7 +24,7 @@ public sealed record LifetimeCurvePoint(int Age, int Year, int CenterStar, Direc
         $"／太歳＝{(GrandDukeAuspicious ? "吉方" : "凶方")}／歳破＝{(BreakerAuspicious ? "吉方" : "凶方")}　一致度{Level}";
 }
 
-/// <summary>10年区切りの平均（5人生の起伏マップ用）。<paramref name="BlockNumber"/> は 1..11（0-9/10-19/.../100）。</summary>
+/// <summary>9年区切りの平均（5人生の起伏マップ用）。<paramref name="BlockNumber"/> は 1..11（0-8/9-17/.../90-100）。</summary>
 public sealed record LifetimeCurveBlock(int BlockNumber, int StartAge, int EndAge, double AverageLevel);
 
 /// <summary>
@@ -69,7 +69,7 @@ public static class FengshuiLifetimeCurve
         return list;
     }
 
-    /// <summary>10年区切り（0-9/10-19/.../100）の平均を算出。</summary>
+    /// <summary>9年区切り（0-8/9-17/.../90-100）の平均を算出。</summary>
     public static IReadOnlyList<LifetimeCurveBlock> BlockAverages(IReadOnlyList<LifetimeCurvePoint> points)
     {
         var result = new List<LifetimeCurveBlock>(FengshuiLifetimeReport.BlockCount);
